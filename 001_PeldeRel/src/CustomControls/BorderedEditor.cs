@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace PeldeRel.CustomControls
+{
+    public class BorderedEditor : Editor
+    {
+        public BorderedEditor()
+        {
+
+        }
+    }
+}

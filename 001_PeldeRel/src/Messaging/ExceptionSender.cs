@@ -1,0 +1,11 @@
+using System;
+
+namespace PeldeRel.Messaging
+{
+    public class ExceptionSender
+    {
+        public String Message { get; set; }
+
+        public Exception Exception { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.AppCenter.Crashes;
+
+namespace PeldeRel.Messaging
+{
+    public class SyncDirectoryEndSender
+    {
+
+    }
+}

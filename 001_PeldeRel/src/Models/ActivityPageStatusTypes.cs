@@ -1,0 +1,8 @@
+namespace PeldeRel.Models
+{
+    public enum ActivityPageStatusTypes
+    {
+        Active = 1,
+        Deleted = 99
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Net;
+
+using Microsoft.AppCenter.Crashes;
+
+namespace PeldeRel.Models
+{
+    public class CreateUserStatus
+    {
+        public Boolean Success { get; set; } = false;
+        public HttpStatusCode StatusCode { get; set; }
+        public String Message { get; set; } = null;
+    }
+}

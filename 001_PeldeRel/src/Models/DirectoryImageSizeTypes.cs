@@ -1,0 +1,8 @@
+namespace PeldeRel.Models
+{
+    public enum DirectoryImageSizeTypes
+    {
+        Thumb,
+        Full
+    }
+}

@@ -1,0 +1,8 @@
+namespace PeldeRel.Models
+{
+    public enum StaffMemberStatusTypes
+    {
+        Active = 1,
+        Deleted = 99
+    }
+}
