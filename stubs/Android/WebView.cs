@@ -1,0 +1,134 @@
+/*
+ * Stands in for Android's web view (Android.Webkit) for a renderer: it loads a page over HTTP(S)
+ * (GET, or POST of form data), keeps its address and title, and tells its WebViewClient when the
+ * page finished or failed. It accepts the certificate of a loopback host, as the stand-in
+ * service makes its own.
+ */
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Android.Content;
+
+namespace Android.Net
+{
+    public sealed class Uri
+    {
+        readonly string text;
+
+        Uri(string text) => this.text = text;
+
+        public static Uri Parse(string uriString) => new Uri(uriString);
+
+        public override string ToString() => text;
+    }
+}
+
+namespace Android.Webkit
+{
+    public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Timeout = -8 }
+
+    public interface IWebResourceRequest
+    {
+        Android.Net.Uri Url { get; }
+        bool IsForMainFrame { get; }
+        string Method { get; }
+    }
+
+    public class WebResourceResponse
+    {
+        public WebResourceResponse(int statusCode, string reasonPhrase)
+        {
+            StatusCode = statusCode;
+            ReasonPhrase = reasonPhrase;
+        }
+
+        public int StatusCode { get; }
+        public string ReasonPhrase { get; }
+    }
+
+    public class WebSettings
+    {
+        public bool JavaScriptEnabled { get; set; }
+        public bool DomStorageEnabled { get; set; }
+    }
+
+    public class WebViewClient
+    {
+        public virtual void OnPageFinished(WebView view, string url) { }
+
+        public virtual void OnReceivedError(WebView view, ClientError errorCode, string description, string failingUrl) { }
+
+        public virtual void OnReceivedHttpError(WebView view, IWebResourceRequest request, WebResourceResponse errorResponse) { }
+    }
+
+    public class WebView : Views.View
+    {
+        static readonly HttpClient http = new HttpClient(new HttpClientHandler
+        {
+            CookieContainer = new CookieContainer(),
+            ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) =>
+                errors == System.Net.Security.SslPolicyErrors.None || request.RequestUri.IsLoopback,
+        });
+
+        WebViewClient client;
+
+        public WebView(Context context) : base(context) { }
+
+        public WebSettings Settings { get; } = new WebSettings();
+
+        public string Url { get; private set; }
+
+        public string Title { get; private set; }
+
+        public void SetWebViewClient(WebViewClient client) => this.client = client;
+
+        public void LoadUrl(string url) => Load(new HttpRequestMessage(HttpMethod.Get, url));
+
+        /// <summary>Posts the form data (application/x-www-form-urlencoded) and shows the answer.</summary>
+        public void PostUrl(string url, byte[] postData) => Load(new HttpRequestMessage(HttpMethod.Post, url)
+        {
+            Content = new ByteArrayContent(postData ?? Array.Empty<byte>()) { Headers = { { "Content-Type", "application/x-www-form-urlencoded" } } },
+        });
+
+        async void Load(HttpRequestMessage request)
+        {
+            Url = request.RequestUri.ToString();
+            Title = null;
+            try
+            {
+                using var response = await http.SendAsync(request);
+                var html = await response.Content.ReadAsStringAsync();
+                Url = response.RequestMessage.RequestUri.ToString();
+                Title = WebUtility.HtmlDecode(Regex.Match(html, "<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase).Groups[1].Value.Trim());
+                if (!response.IsSuccessStatusCode)
+                {
+                    client?.OnReceivedHttpError(this, new Request(Url, request.Method.Method), new WebResourceResponse((int)response.StatusCode, response.ReasonPhrase));
+                }
+                client?.OnPageFinished(this, Url);
+            }
+            catch (HttpRequestException ex)
+            {
+                client?.OnReceivedError(this, ex.InnerException is System.Net.Sockets.SocketException socket && socket.SocketErrorCode == System.Net.Sockets.SocketError.HostNotFound ? ClientError.HostLookup : ClientError.Connect, ex.Message, Url);
+            }
+            catch (TaskCanceledException ex)
+            {
+                client?.OnReceivedError(this, ClientError.Timeout, ex.Message, Url);
+            }
+        }
+
+        sealed class Request : IWebResourceRequest
+        {
+            public Request(string url, string method)
+            {
+                Url = Android.Net.Uri.Parse(url);
+                Method = method;
+            }
+
+            public Android.Net.Uri Url { get; }
+            public bool IsForMainFrame => true;
+            public string Method { get; }
+        }
+    }
+}
