@@ -1,7 +1,8 @@
 /*
  * The ids that Debian's aapt (packages aapt and android-framework-res) assigns to the resources
  * under Resources/, as it prints them in R.java. Made, from 002_PeldeRelDroid, by:
- *   aapt package -f -M Properties/AndroidManifest.xml -S Resources -I /usr/share/android-framework-res/framework-res.apk -J /tmp/r -F /tmp/r/res.apk
+ *   mkdir -p /tmp/r && aapt package -f --ignore-assets '!*.cs' -M Properties/AndroidManifest.xml -S Resources -I /usr/share/android-framework-res/framework-res.apk -J /tmp/r -F /tmp/r/res.apk
+ * ('!*.cs' keeps this file out of the resources aapt reads.)
  * aapt takes only lower-case file names, so layout/tabbar.xml and layout/toolbar.xml keep the
  * names Tabbar and Toolbar here, as Xamarin's designer keeps the C# names of its layouts.
  */
