@@ -1259,11 +1259,12 @@ namespace PeldeRel
             LocalStorageFolderPath = localStorageFolderPath;
             LocalImagesStorageFolderPath = localImagesStorageFolderPath;
 
-            // set hostname for all web requests
-            Hostname = "https://api.sample-host.example";
+            // set hostname for all web requests (the setting PELDEREL_API_HOSTNAME points it elsewhere)
+            Hostname = Environment.GetEnvironmentVariable("PELDEREL_API_HOSTNAME") ?? "https://api.sample-host.example";
 
             // set membersWebAppDomain for all links and requests to our members web app
-            MembersWebAppDomain = "members.sample-host.example";
+            // (the setting PELDEREL_MEMBERS_WEB_APP_DOMAIN points it elsewhere)
+            MembersWebAppDomain = Environment.GetEnvironmentVariable("PELDEREL_MEMBERS_WEB_APP_DOMAIN") ?? "members.sample-host.example";
 
             // open database connection
             var databaseFilePath = Path.Combine(localStorageFolderPath, "directory.db");

@@ -14,6 +14,8 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PeldeRel.Droid.ImageUtility))]
+
 namespace PeldeRel.Droid
 {
     internal class ImageUtility : IImageUtility
@@ -85,6 +87,14 @@ namespace PeldeRel.Droid
             // Going through the creating path helper means the size folder exists after this call
             // even when the answer is false.
             return Task.FromResult(File.Exists(Path.Combine(GetImagesFolderPathForDirectoryId(directoryId, imageSize), filename)));
+        }
+
+        /// <summary>
+        /// Pictures on Android are never kept in a caches folder, so there is nothing to move.
+        /// </summary>
+        public Task MoveImagesFromCachesAsync()
+        {
+            return Task.FromResult(true);
         }
 
         private string GetImagesFolderPathForDirectoryId(Guid directoryId, DirectoryImageSizeTypes imageSize)

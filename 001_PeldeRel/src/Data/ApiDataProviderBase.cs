@@ -6,6 +6,7 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using PeldeRel.Models;
+using Newtonsoft.Json;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
@@ -167,6 +168,53 @@ namespace PeldeRel.Data
             }
 
             return _httpClientAuthenticated;
+        }
+
+        /// <summary>
+        /// Sends an authenticated GET about the selected directory and reads its JSON answer.
+        /// Returns null when the service refuses; a 401 or 403 also signs the user out.
+        /// </summary>
+        protected async Task<T> GetAuthenticated<T>(string url) where T : class
+        {
+            if (!IsConnectedAndAllowed())
+            {
+                throw new Exception("Unable to connect to a network.");
+            }
+
+            HttpClient httpClient = await GetHttpClientAuthenticated();
+            if (httpClient == null)
+                return null;
+
+            using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Get, url))
+            {
+                // Add the directory id if there is one.
+                Guid? directoryId = ((App)Application.Current).UserPropertySelectedDirectoryId;
+                if (directoryId != null)
+                {
+                    requestMessage.Headers.TryAddWithoutValidation("x-directory-id", directoryId.Value.ToString());
+                }
+
+                HttpResponseMessage response = await httpClient.SendAsync(requestMessage);
+                if (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.Unauthorized)
+                {
+                    MessagingCenter.Send(new Messaging.SignOutSender(), Messaging.SignOutSender.SignOut);
+                    return null;
+                }
+
+                if (response.StatusCode != HttpStatusCode.OK)
+                    return null;
+
+                return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
+            }
+        }
+
+        /// <summary>
+        /// Keeps the access token of a sign-in answer and when it expires.
+        /// </summary>
+        protected void SaveAccessToken(string accessToken, int expiresIn)
+        {
+            ((App)Application.Current).UserPropertyAccessToken = accessToken;
+            ((App)Application.Current).UserPropertyAccessTokenExpiresUtc = DateTime.UtcNow.AddSeconds(expiresIn);
         }
 
         protected bool IsConnectedAndAllowed()

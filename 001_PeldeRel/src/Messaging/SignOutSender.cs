@@ -4,6 +4,6 @@ namespace PeldeRel.Messaging
 {
     public class SignOutSender
     {
-
+        public const string SignOut = "SignOut";
     }
 }

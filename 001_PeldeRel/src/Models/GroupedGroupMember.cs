@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 namespace PeldeRel.Models
@@ -9,6 +10,14 @@ namespace PeldeRel.Models
 
         public GroupedGroupMember() : base()
         {
+        }
+
+        public void AddRange(IEnumerable<GroupMember> groupMembers)
+        {
+            foreach (var groupMember in groupMembers)
+            {
+                Add(groupMember);
+            }
         }
     }
 }
