@@ -97,7 +97,7 @@ namespace Xamarin.Forms.Platform.Android
 
         public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("The stand-in phone keeps no isolated storage.");
 
-        public void OpenUriAction(Uri uri) => Xamarin.Essentials.Launcher.OpenAsync(uri);
+        public void OpenUriAction(Uri uri) => Xamarin.Essentials.Launcher.OpenAsync(uri.AbsoluteUri);
 
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {

@@ -441,7 +441,8 @@ namespace Android.Headless
             text.AppendLine($"{shown.Count,3} {new string(' ', depth * 2)}{Indent(line)}{hints}");
         }
 
-        static string Indent(string line) => line?.Replace("\r", "").Replace("\n", Environment.NewLine + "      ");
+        static string Indent(string line) =>
+            string.Join(Environment.NewLine + "      ", (line ?? "").Replace("\r", "").Split('\n').Select(l => l.Trim()).Where((l, i) => l.Length > 0 || i == 0));
 
         sealed class Shown
         {
