@@ -47,6 +47,10 @@ namespace Android.Headless
         public string Launch(Assembly app)
         {
             var type = FindLauncherActivity(app);
+            // The app's private folder is $HOME: .NET on Linux gives XDG_DOCUMENTS_DIR for Personal.
+            var home = Environment.GetEnvironmentVariable("HOME");
+            Directory.CreateDirectory(home);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", home);
             looper = Looper.PrepareMainLooper();
             looper.Send(() =>
             {
