@@ -305,7 +305,12 @@ namespace Android.Headless
                     Add(text, depth, "switch " + (toggle.IsToggled ? "on" : "off"), gestures);
                     return;
                 case Image image:
-                    Add(text, depth, "image " + Source(image.Source), gestures);
+                    var zoom = 1.0;
+                    for (var e = (Element)image; e is VisualElement v; e = e.Parent)
+                    {
+                        zoom *= v.Scale;
+                    }
+                    Add(text, depth, "image " + Source(image.Source) + (zoom == 1 ? "" : $" (zoom {zoom:0.##})"), gestures);
                     return;
                 case ActivityIndicator indicator:
                     if (indicator.IsRunning)
@@ -442,7 +447,7 @@ namespace Android.Headless
             shown.Add(item);
             var hints = (item.Tap != null && !line.StartsWith("button") && !line.StartsWith("row") && !line.StartsWith("toolbar") ? " (tap)" : "")
                 + (item.Hold != null ? " (hold)" : "") + (item.Pinch != null ? " (pinch)" : "");
-            text.AppendLine($"{shown.Count,3} {new string(' ', depth * 2)}{Indent(line)}{hints}");
+            text.AppendLine($"{shown.Count,3} {new string(' ', depth * 2)}{Indent(line)}{hints}".TrimEnd());
         }
 
         static string Indent(string line) =>
