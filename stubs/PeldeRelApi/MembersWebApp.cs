@@ -17,7 +17,7 @@ namespace PeldeRelApi
         {
             app.MapPost("/", async (HttpContext c) =>
             {
-                var form = await c.Request.ReadFormAsync();
+                var form = c.Request.HasFormContentType ? await c.Request.ReadFormAsync() : FormCollection.Empty;
                 var parts = c.Request.Query["ReturnUrl"].ToString().Split('/', StringSplitOptions.RemoveEmptyEntries);
                 lock (store.Lock)
                 {
@@ -28,7 +28,7 @@ namespace PeldeRelApi
                         || !Guid.TryParse(parts[1], out var directoryId) || !Guid.TryParse(parts[2], out var familyId))
                         return Page(404, "Not found", "<p>There is no such page.</p>");
                     var directory = store.DirectoriesOf(account.Email).FirstOrDefault(d => d.DirectoryId == directoryId);
-                    var family = directory == null || form["directoryId"] != directoryId.ToString() ? null
+                    var family = directory == null || !Guid.TryParse(form["directoryId"], out var postedId) || postedId != directoryId ? null
                         : store.FamiliesOf(directory, account.Email).FirstOrDefault(f => Guid.Parse((string)f["FamilyId"]) == familyId);
                     if (family == null)
                         return Page(403, "Not allowed", "<p>You can suggest edits to your own family only.</p>");

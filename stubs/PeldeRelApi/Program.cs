@@ -258,7 +258,7 @@ namespace PeldeRelApi
             App.MapPost("/v3/user/delete", (HttpContext c, Body body) => Authenticated(c, account =>
             {
                 if (!string.Equals(account.Email, body.Email?.Trim(), StringComparison.OrdinalIgnoreCase))
-                    return Fail(403, "You can only delete your own login.");
+                    return Fail(400, "You can only delete your own login.");
                 Store.RemoveAccount(account);
                 Store.Send(account.Email, "Your directory login was deleted", "Your login for the church directory app was deleted.");
                 return Results.Ok();
