@@ -1,6 +1,6 @@
 // Stand-in for the members web app: signs the posted credentials in and shows the suggest-edits
 // page of the family named in ReturnUrl (/family/{directoryId}/{familyId}/suggestedits/showheader/{bool}),
-// its fields filled from the Store.
+// its fields filled from the Store; and the reset-password page that the reset mail links to.
 using System;
 using System.Linq;
 using System.Net;
@@ -33,6 +33,34 @@ namespace PeldeRelApi
                     if (family == null)
                         return Page(403, "Not allowed", "<p>You can suggest edits to your own family only.</p>");
                     return Page(200, $"Suggest edits: {family["LastName"]}", SuggestEdits(directory, family, parts.Length < 6 || parts[5] != "false"));
+                }
+            });
+            MapResetPassword(app, store);
+        }
+
+        /// The page the reset mail links to: a new password for the account, once per reset code.
+        static void MapResetPassword(WebApplication app, Store store)
+        {
+            app.MapGet("/resetpassword", (string email, string code) => Page(200, "Reset your password",
+                $"<form method=\"post\"><input type=\"hidden\" name=\"email\" value=\"{E(email)}\"><input type=\"hidden\" name=\"code\" value=\"{E(code)}\">" +
+                "<label>New password <input type=\"password\" name=\"password\"></label><br><label>Confirm password <input type=\"password\" name=\"confirm\"></label><br><button>Reset password</button></form>"));
+
+            app.MapPost("/resetpassword", async (HttpContext c) =>
+            {
+                var form = c.Request.HasFormContentType ? await c.Request.ReadFormAsync() : FormCollection.Empty;
+                string password = form["password"];
+                lock (store.Lock)
+                {
+                    var account = store.FindAccount(form["email"]);
+                    if (account?.ResetToken == null || account.ResetToken != form["code"])
+                        return Page(400, "Reset your password", "<p>This reset link is no longer valid. Ask the app for a new one.</p>");
+                    if (password != form["confirm"])
+                        return Page(400, "Reset your password", "<p>The passwords do not match.</p>");
+                    if (!Store.IsStrongPassword(password))
+                        return Page(400, "Reset your password", $"<p>{E(Service.PasswordRule)}</p>");
+                    account.Password = password;
+                    account.ResetToken = null;
+                    return Page(200, "Password changed", "<p>Your password was changed. Sign in with it in the app.</p>");
                 }
             });
         }

@@ -104,7 +104,7 @@ namespace PeldeRelApi
         record Body(string Username, string Password, string Code, string Email, string Description,
             string OldPassword, string NewPassword, string ConfirmPassword);
 
-        const string PasswordRule = "The password must be at least 8 characters and contain at least two of: capital letters, numbers, symbols.";
+        public const string PasswordRule = "The password must be at least 8 characters and contain at least two of: capital letters, numbers, symbols.";
 
         static IResult Fail(int status, string message) => Results.Json(new { Message = message }, statusCode: status);
 
@@ -217,9 +217,9 @@ namespace PeldeRelApi
                     var account = Store.FindAccount(body.Email);
                     if (account == null)
                         return Results.Json(new { error = "We could not find a login for that email address." }, statusCode: 404);
-                    account.ResetToken = Store.NewCode();
+                    account.ResetToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                     Store.Send(account.Email, "Reset your password",
-                        $"Someone asked to reset the password of your directory login. Your reset code is {account.ResetToken}. If it was not you, ignore this mail.");
+                        $"Open https://{MembersWebAppDomain}/resetpassword?email={Uri.EscapeDataString(account.Email)}&code={account.ResetToken} to choose a new password. If you did not ask for it, ignore this mail.");
                     return Results.Ok();
                 }
             });
