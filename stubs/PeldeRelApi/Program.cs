@@ -30,6 +30,8 @@ namespace PeldeRelApi
         public string ApiHostname { get; private set; }
         /// Host and port of the members web app, as PELDEREL_MEMBERS_WEB_APP_DOMAIN takes it.
         public string MembersWebAppDomain { get; private set; }
+        /// Where mails and problem reports are appended.
+        public string OutboxPath { get; private set; }
 
         public static async Task Main(string[] args)
         {
@@ -37,8 +39,6 @@ namespace PeldeRelApi
             Console.WriteLine($"Directory service on {service.ApiHostname}, members web app on https://{service.MembersWebAppDomain}, outbox {service.OutboxPath}");
             await service.App.WaitForShutdownAsync();
         }
-
-        public string OutboxPath { get; private set; }
 
         /// Starts the service and returns once it listens. Settings (command line `--name value`
         /// first, then environment PELDEREL_name): API_HOSTNAME (http://127.0.0.1:5080),
