@@ -79,18 +79,38 @@ namespace Xamarin.Forms.Platform.Android
         {
             this.context = context;
             this.application = application;
-            MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, arguments) => dialogs.Add(arguments));
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, arguments) => dialogs.Add(arguments));
+            MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, arguments) => Open(arguments));
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, arguments) => Open(arguments));
         }
 
         /// <summary>The open alert (AlertArguments) or action sheet (ActionSheetArguments) on top, or null.</summary>
-        public object Dialog => dialogs.LastOrDefault();
+        public object Dialog
+        {
+            get
+            {
+                lock (dialogs)
+                {
+                    return dialogs.LastOrDefault();
+                }
+            }
+        }
+
+        void Open(object dialog)
+        {
+            lock (dialogs)
+            {
+                dialogs.Add(dialog);
+            }
+        }
 
         /// <summary>Answers the dialog on top: for an alert true is accept, for an action sheet the button's text.</summary>
         public void Answer(object answer)
         {
             var dialog = Dialog;
-            dialogs.Remove(dialog);
+            lock (dialogs)
+            {
+                dialogs.Remove(dialog);
+            }
             if (dialog is AlertArguments alert)
             {
                 alert.SetResult((bool)answer);

@@ -246,7 +246,7 @@ namespace Android.Headless
             var elements = new List<VisualElement>();
             var text = new System.Text.StringBuilder();
             var top = pages.Last();
-            text.AppendLine($"== {top.GetType().Name}: {top.Title} ==");
+            text.AppendLine($"== {top.GetType().Name}{(string.IsNullOrEmpty(top.Title) ? "" : ": " + top.Title)} ==");
             foreach (var item in pages.SelectMany(p => p.ToolbarItems))
             {
                 Add(text, 0, "toolbar " + item.Text + (item.IsEnabled ? "" : " (disabled)"), new Shown { Tap = item.IsEnabled ? ((IMenuItemController)item).Activate : null });
@@ -293,7 +293,7 @@ namespace Android.Headless
                 case InputView input:
                     var name = input.StyleId ?? (input as Entry)?.Placeholder ?? (input as SearchBar)?.Placeholder ?? input.GetType().Name;
                     var value = (input as Entry)?.IsPassword == true ? "(password) " + new string('*', input.Text?.Length ?? 0) : input.Text;
-                    gestures.Type = words2 => input.Text = words2;
+                    gestures.Type = typed => input.Text = typed;
                     Add(text, depth, $"{(input is Editor ? "editor" : "entry")} {name}: {value}", gestures);
                     return;
                 case Button button:

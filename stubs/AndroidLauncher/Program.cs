@@ -13,3 +13,7 @@ while (!phone.Closed && (line = Console.ReadLine()) != null)
 {
     phone.Run(line);
 }
+if (!phone.Closed)
+{
+    phone.Run("quit");
+}
