@@ -65,6 +65,10 @@ namespace Android.OS
                 d(state);
                 return;
             }
+            if (quit)
+            {
+                throw new InvalidOperationException("The main looper has quit.");
+            }
             Exception error = null;
             using var done = new ManualResetEventSlim();
             Post(() =>
