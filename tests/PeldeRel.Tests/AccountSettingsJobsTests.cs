@@ -67,6 +67,7 @@ namespace PeldeRel.Tests
             Assert.False(Directory.Exists(Images("full")));
 
             Assert.Contains("currently set to Low", On("tap", "button Low"));
+            // Grace Chapel has 13 pictures
             Until(() => Directory.Exists(Images("thumb")) && Directory.GetFiles(Images("thumb")).Length == 13);
             Assert.All(Directory.GetFiles(Images("thumb")), f => Assert.EndsWith("__tn__135x135.png", f));
 
@@ -142,6 +143,7 @@ namespace PeldeRel.Tests
 
             SignIn("anna@example.org", "Sunday2026!");
             Assert.Equal(3, FamilyDataProvider.Instance.FamiliesCount(Grace));
+            Until(() => Directory.Exists(Images()));
             lock (service.Store.Lock)
             {
                 service.Store.RemoveAccount(service.Store.FindAccount("anna@example.org"));
@@ -235,6 +237,7 @@ namespace PeldeRel.Tests
         {
             Launch();
             SignIn("anna@example.org", "Sunday2026!");
+            Until(() => Directory.Exists(Images()));
             lock (service.Store.Lock)
             {
                 if (change == "password changed")
