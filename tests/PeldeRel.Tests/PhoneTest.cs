@@ -64,6 +64,14 @@ namespace PeldeRel.Tests
             return phone.Run($"{verb} {shown.Trim().Split(' ')[0]} {rest}".TrimEnd());
         }
 
+        /// <summary>Runs app code on the phone's main thread, as the app's pages run it, and awaits it.</summary>
+        protected static Task<T> OnMain<T>(Func<Task<T>> work)
+        {
+            var started = new TaskCompletionSource<Task<T>>();
+            Android.OS.Looper.MainLooper.Post(() => started.SetResult(work()));
+            return started.Task.Unwrap();
+        }
+
         protected string SignOut()
         {
             phone.Run("menu");
