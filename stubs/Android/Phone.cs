@@ -327,7 +327,7 @@ namespace Android.Headless
             }
             if (element is VisualElement withRenderer && platform.RendererOf(withRenderer) is IVisualElementRenderer renderer && renderer.GetType().GetProperty("Control")?.GetValue(renderer) is Android.Webkit.WebView native)
             {
-                Add(text, depth, $"web {native.Url} {native.Title}".TrimEnd(), gestures);
+                Add(text, depth, $"web {native.Url} {native.Title}".TrimEnd() + "\n" + native.Text, gestures);
                 return;
             }
             foreach (var child in ((IElementController)element)?.LogicalChildren ?? Enumerable.Empty<Element>())

@@ -1,6 +1,6 @@
 /*
  * Stands in for Android's web view (Android.Webkit) for a renderer: it loads a page over HTTP(S)
- * (GET, or POST of form data), keeps its address and title, and tells its WebViewClient when the
+ * (GET, or POST of form data), keeps its address, title and text, and tells its WebViewClient when the
  * page finished or failed. It accepts the certificate of a loopback host, as the stand-in
  * service makes its own.
  */
@@ -82,6 +82,9 @@ namespace Android.Webkit
 
         public string Title { get; private set; }
 
+        /// <summary>What the phone's screen prints of the page: its body's text, a line per block, a field as [its value].</summary>
+        internal string Text { get; private set; }
+
         public void SetWebViewClient(WebViewClient client) => this.client = client;
 
         public void LoadUrl(string url) => Load(new HttpRequestMessage(HttpMethod.Get, url));
@@ -95,13 +98,17 @@ namespace Android.Webkit
         async void Load(HttpRequestMessage request)
         {
             Url = request.RequestUri.ToString();
-            Title = null;
+            Title = Text = null;
             try
             {
                 using var response = await http.SendAsync(request);
                 var html = await response.Content.ReadAsStringAsync();
                 Url = response.RequestMessage.RequestUri.ToString();
                 Title = WebUtility.HtmlDecode(Regex.Match(html, "<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase).Groups[1].Value.Trim());
+                var body = Regex.Match(html, "<body[^>]*>(.*)</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase).Groups[1].Value;
+                body = Regex.Replace(body, "<input(?![^>]*type=\"hidden\")(?:[^>]*?value=\"([^\"]*)\")?[^>]*>", "[$1]", RegexOptions.IgnoreCase);
+                body = Regex.Replace(body, "<(br|/p|/h\\d|/legend|/label|/fieldset|/div)\\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+                Text = WebUtility.HtmlDecode(Regex.Replace(body, "<[^>]*>", "")).Trim();
                 if (!response.IsSuccessStatusCode)
                 {
                     client?.OnReceivedHttpError(this, new Request(Url, request.Method.Method), new WebResourceResponse((int)response.StatusCode, response.ReasonPhrase));

@@ -137,7 +137,9 @@ namespace PeldeRelApi
             return d.Rows["Families"].Where(f => Active(f) && (Is(f, "Email", email) || ids.Contains(Guid.Parse((string)f["FamilyId"])))).ToList();
         }
 
-        public List<DirectoryData> DirectoriesOf(string email) => Directories.Where(d => FamiliesOf(d, email).Count > 0).ToList();
+        /// The directories where the email has a family, or is an active person's whose family is gone (a member with no family).
+        public List<DirectoryData> DirectoriesOf(string email) =>
+            Directories.Where(d => FamiliesOf(d, email).Count > 0 || d.Rows["Persons"].Any(r => Active(r) && Is(r, "EmailAddress", email))).ToList();
 
         public static DateTime ParseDate(JsonNode node) =>
             DateTime.Parse((string)node, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
