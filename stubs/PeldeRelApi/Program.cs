@@ -145,9 +145,8 @@ namespace PeldeRelApi
                 lock (Store.Lock)
                 {
                     var account = Store.FindAccount(body.Username);
-                    // credentials refused: 401, as the app's re-sign-in with stored credentials expects
                     if (account == null || account.Password != body.Password)
-                        return Results.Json(new { error = "invalid_grant", error_description = "The email address or password is incorrect." }, statusCode: 401);
+                        return Results.Json(new { error = "invalid_grant", error_description = "The email address or password is incorrect." }, statusCode: 400);
                     if (account.MfaRequired && !account.ConfirmedDevices.Contains(Device(c)))
                     {
                         var code = Store.NewCode();

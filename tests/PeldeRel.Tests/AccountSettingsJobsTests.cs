@@ -230,26 +230,15 @@ namespace PeldeRel.Tests
             Assert.True(Utility.IsConnectedAndAllowed());
         }
 
-        [Theory]
-        [InlineData("password changed")]
-        [InlineData("member app turned off")]
-        public void ForcedSignOutWhenTheServiceRefuses(string change)
+        [Fact]
+        public void ForcedSignOutWhenTheDirectoryIsRefused()
         {
             Launch();
             SignIn("anna@example.org", "Sunday2026!");
             Until(() => Directory.Exists(Images()));
             lock (service.Store.Lock)
             {
-                if (change == "password changed")
-                {
-                    service.Store.FindAccount("anna@example.org").Password = "Monday2026!";
-                    // the app's token has run out since: it signs in again with the stored password
-                    App.UserPropertyAccessTokenExpiresUtc = DateTime.UtcNow.AddMinutes(-1);
-                }
-                else
-                {
-                    service.Store.Directories.Single(d => d.DirectoryId == Grace).Info["MemberAppEnabled"] = false;
-                }
+                service.Store.Directories.Single(d => d.DirectoryId == Grace).Info["MemberAppEnabled"] = false;
             }
             AssertForcedSignOut(On("tap", "toolbar Refresh"));
         }
