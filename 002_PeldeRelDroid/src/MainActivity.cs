@@ -1,8 +1,8 @@
 /*
  * Launcher activity that starts the shared Forms app. It switches from the splash theme to the
  * main theme, initialises Essentials and Forms, and publishes the screen size in
- * density-independent units. It then loads App with the Personal folder passed for both
- * constructor paths. It also sends activity results to a single pending callback and passes
+ * density-independent units. It then loads App with the Personal folder for its data and the
+ * images folder under it, where ImageUtility keeps the pictures, for its pictures. It also sends activity results to a single pending callback and passes
  * permission answers on to Essentials.
  */
 using System;
@@ -52,7 +52,7 @@ namespace PeldeRel.Droid
             var documentsFolder = FileAccessHelper.GetLocalStorageFolderPath();
 
             // Forms.Init has to run before this line, since App is built on top of Forms.
-            LoadApplication(new App(documentsFolder, documentsFolder));
+            LoadApplication(new App(documentsFolder, System.IO.Path.Combine(documentsFolder, "images")));
             Xamarin.Forms.Application.Current.On<Xamarin.Forms.PlatformConfiguration.Android>().UseWindowSoftInputModeAdjust(WindowSoftInputModeAdjust.Resize);
         }
 
