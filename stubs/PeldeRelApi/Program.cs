@@ -190,7 +190,7 @@ namespace PeldeRelApi
 
             App.MapGet("/v3/sync/getdirectory/{since}/json", (HttpContext c, string since) => InDirectory(c, (account, directory) =>
                 DateTime.TryParseExact(since, "yyyyMMddHHmmssfff", null, System.Globalization.DateTimeStyles.None, out var sinceTime)
-                    ? Results.Json(Store.ChangesSince(directory, sinceTime))
+                    ? Results.Json(Store.ChangesSince(directory, sinceTime, c.Request.Query["collapseStaffMemberFields"] == "false"))
                     : Fail(400, "The time must be written yyyyMMddHHmmssfff.")));
 
             IResult Image(HttpContext c, string type, string imageId, int w, int h) => InDirectory(c, (account, directory) =>

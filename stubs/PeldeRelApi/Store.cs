@@ -147,8 +147,9 @@ namespace PeldeRelApi
                 .DefaultIfEmpty(DateTime.MinValue).Max();
 
         /// DirectorySyncChanges: the rows modified after `since`, deleted ones included, the emails
-        /// and phones of each family sent, and the settings.
-        public static JsonObject ChangesSince(DirectoryData d, DateTime since)
+        /// and phones of each family sent, and the settings. Staff members' fields not collapsed:
+        /// each text field sent, empty where unset (the app searches them).
+        public static JsonObject ChangesSince(DirectoryData d, DateTime since, bool allStaffMemberFields)
         {
             var changes = new JsonObject { ["DirectoryId"] = d.DirectoryId.ToString() };
             foreach (var (list, rows) in d.Rows)
@@ -160,6 +161,11 @@ namespace PeldeRelApi
             foreach (var list in new[] { "FamilyEmails", "FamilyPhones" })
             {
                 changes[list] = new JsonArray(d.Rows[list].Where(r => families.Contains((string)r["FamilyId"])).Select(r => r.DeepClone()).ToArray());
+            }
+            foreach (var staffMember in allStaffMemberFields ? changes["StaffMembers"].AsArray().Select(r => r.AsObject()) : Enumerable.Empty<JsonObject>())
+            {
+                foreach (var field in new[] { "StaffMemberName", "Title", "EmailAddress", "PhoneNumber", "StaffMemberInfo", "PageBreakTitle" })
+                    staffMember[field] ??= "";
             }
             changes["DirectorySettings"] = d.Settings.DeepClone();
             return changes;
