@@ -1,0 +1,297 @@
+// J8 to J16 (the dashboard, the directory's pages and its pictures) as a member uses them, through
+// the stand-in phone's text screen against the stand-in service; then the sync's merge of changes.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xamarin.Essentials;
+using Xunit;
+
+namespace PeldeRel.Tests
+{
+    public sealed class DirectoryJobsTests : PhoneTest
+    {
+        static readonly Guid Grace = Guid.Parse("d0000001-0000-0000-0000-000000000001");
+        static readonly Guid Anders = Guid.Parse("30000001-0000-0000-0000-000000000001");
+
+        /// <summary>Looks again until the screen shows <paramref name="text"/> (background work ends).</summary>
+        string Until(string text)
+        {
+            for (var i = 0; i < 100 && !phone.Screen.Contains(text); i++)
+            {
+                Thread.Sleep(200);
+                phone.Run("look");
+            }
+            Assert.Contains(text, phone.Screen);
+            return phone.Screen;
+        }
+
+        /// <summary>Anna signed in to Grace Chapel, once its first sync and thumbnails are done.</summary>
+        string Dashboard()
+        {
+            Launch();
+            SignIn("anna@example.org", "Sunday2026!");
+            return Until("Finished downloading thumbnails!");
+        }
+
+        /// <summary>The picture files the screen shows; each must be a file ImageUtility saved.</summary>
+        string[] Pictures(string screen)
+        {
+            var files = Regex.Matches(screen, @"image (/\S+\.png)").Select(m => m.Groups[1].Value).ToArray();
+            Assert.All(files, f => Assert.True(File.Exists(f) && f.StartsWith(Path.Combine(home, "images")), f));
+            return files;
+        }
+
+        string Opened() => Launcher.Opened.Last();
+
+        [Fact]
+        public void J8_DashboardFirstSyncSettingsAndRefresh()
+        {
+            var screen = Dashboard();
+            Assert.Contains("label Grace Chapel Member Directory 2024", screen);
+            Assert.Contains("label Welcome to our directory", screen);
+            Assert.Contains("label Rev. John Reed", screen);
+            Assert.Matches(@"button Families\s+\d+ button Groups\s+\d+ button Staff\s+\d+ button Birthdays\s+\d+ button Anniversaries\s+\d+ button Additional Pages", screen);
+            foreach (var picture in new[] { "f0000001-0000-0000-0000-000000000001", "80000001-0000-0000-0000-000000000101", "80000001-0000-0000-0000-000000000102" })
+            {
+                screen = Until("full/" + picture + "__20240105090000__720x720.png"); // cover, pastor, signature
+            }
+            Assert.Equal(3, Pictures(screen).Length);
+
+            Assert.Contains("label Directory is up to date!", On("tap", "toolbar Refresh"));
+            service.Store.EditRow(Grace, "Covers", Guid.Parse("10000001-0000-0000-0000-000000000001"), "TitleText", "Grace Chapel Directory 2027");
+            screen = On("tap", "toolbar Refresh");
+            Assert.Contains("label Grace Chapel Directory 2027", screen);
+            Assert.Contains("label Directory has been refreshed!", screen);
+
+            phone.Run("network none");
+            Assert.Contains("!! alert: You are not connected to the internet.", On("tap", "toolbar Refresh"));
+            phone.Run("Ok");
+            phone.Run("network wifi");
+
+            SignOut();
+            SignIn("ben@example.org", "Sunday2026!");
+            phone.Run("Hillside Church");
+            screen = Until("Finished downloading thumbnails!");
+            Assert.Contains("button Households", screen);
+            Assert.Contains("button Ministries", screen);
+            Assert.DoesNotContain("Anniversaries", screen);
+            Assert.DoesNotContain("A word from our pastor", screen);
+        }
+
+        [Fact]
+        public void J9_FamiliesSearchPickerDetailTapsAndPicture()
+        {
+            Dashboard();
+            var list = On("tap", "button Families");
+            Assert.Contains("| Anders | Anna and Erik", list);
+            Assert.Contains("| Carter | Carol", list);
+            var found = On("type", "entry FamilySearchBar", "car");
+            Assert.Contains("| Carter |", found);
+            Assert.DoesNotContain("| Anders |", found);
+            Assert.DoesNotContain("| Anders |", On("type", "entry FamilySearchBar", "zzz"));
+            Assert.Contains("| Anders |", On("tap", "label Cancel"));
+
+            var picker = On("tap", "button ABC");
+            Assert.Contains("button C\n", picker.Replace("\r", ""));
+            Assert.Contains("button D (disabled)", picker);
+            Assert.StartsWith("== FamilyListPage", On("tap", "button C"));
+            On("tap", "toolbar Refresh");
+            Until("toolbar Refresh" + Environment.NewLine);
+
+            Assert.StartsWith("== FamilyDetailPage: Anders", On("tap", "| Anders |"));
+            var detail = Until("full/a0000001-0000-0000-0000-000000000001__");
+            Assert.Contains("label Anna and Erik", detail);
+            Assert.Contains("label 12 Elm Street", detail);
+            Assert.Contains("label erik@example.org Work", detail);
+            Assert.Contains("label Youth Group (tap)", detail);
+            Pictures(detail).Single();
+
+            Assert.Contains("!! choose:", On("tap", "label 555-301-0001 Home"));
+            phone.Run("Call");
+            Assert.Equal("tel:5553010001", Opened());
+            On("tap", "label 555-301-0001 Home");
+            phone.Run("Message");
+            Assert.Equal("sms:5553010001", Opened());
+            On("tap", "label erik@example.org Work");
+            Assert.Equal("mailto:erik@example.org", Opened());
+            On("tap", "label 12 Elm Street");
+            Assert.Equal("geo:0,0?q=12%20Elm%20Street%20Springfield%20IL%2062701", Opened());
+            Assert.Contains("!! alert: Copied to clipboard:", On("hold", "label erik@example.org Work"));
+            Assert.Equal("erik@example.org", Clipboard.Text);
+            phone.Run("OK");
+
+            var viewer = On("tap", "image /");
+            Assert.StartsWith("== ImageViewerPage", viewer);
+            Assert.Contains("(zoom 2.5)", On("pinch", "image /", "2.5"));
+            phone.Run("back");
+            Assert.StartsWith("== GroupDetailPage: Youth Group", On("tap", "label Youth Group"));
+        }
+
+        [Fact]
+        public void J10_PersonDetailTapsAndGroup()
+        {
+            Dashboard();
+            On("tap", "button Birthdays");
+            On("type", "entry BirthdaySearchBar", "anna");
+            var person = On("tap", "| Anna Anders");
+            Assert.StartsWith("== PersonDetailPage: Anna Anders", person);
+            Assert.Contains("label March 14", person);
+            Assert.Contains("label GROUPS", person);
+
+            On("tap", "label 555-401-0001");
+            phone.Run("Message");
+            Assert.Equal("sms:5554010001", Opened());
+            On("tap", "label anna@example.org");
+            Assert.Equal("mailto:anna@example.org", Opened());
+            On("hold", "label March 14");
+            Assert.Equal("March 14", Clipboard.Text);
+            phone.Run("OK");
+
+            Assert.StartsWith("== GroupDetailPage: Choir", On("tap", "label Choir"));
+            Assert.StartsWith("== GroupListPage: Groups", phone.Run("back"));
+        }
+
+        [Fact]
+        public void J11_GroupsCountsSearchDetailAndMembers()
+        {
+            Dashboard();
+            var list = On("tap", "button Groups");
+            Assert.Contains("row Choir (3)", list);
+            Assert.Contains("row Youth Group (4)", list);
+            Assert.DoesNotContain("Choir", On("type", "entry GroupsSearchBar", "yo"));
+            On("tap", "label Cancel");
+
+            var detail = On("tap", "row Youth Group");
+            Assert.Contains("label Grades 6 to 12, Wednesday evenings.", detail);
+            Assert.Matches(@"group Group Leader\s+\d+\s+row Carter, Carol, Noah\s+\d+ group Group Members", detail);
+            var found = On("type", "entry GroupMembersSearchBar", "lily");
+            Assert.DoesNotContain("Carter", found);
+            Assert.Contains("row Anders, Lily", found);
+            Assert.StartsWith("== PersonDetailPage: Lily Anders", On("tap", "row Anders, Lily"));
+            phone.Run("back");
+            On("tap", "label Cancel");
+            Assert.StartsWith("== FamilyDetailPage: Carter", On("tap", "row Carter, Carol, Noah"));
+        }
+
+        [Fact]
+        public void J12_StaffGroupedSearchDetailTaps()
+        {
+            Dashboard();
+            var list = On("tap", "button Staff");
+            Assert.Contains("label Sunday worship 9:00 and 11:00", list);
+            Assert.Contains("group Office", list);
+            Assert.Equal(3, Pictures(list).Length);
+            var found = On("type", "entry StaffSearchBar", "choir");
+            Assert.DoesNotContain("!! alert", found);
+            Assert.Contains("| Tom Ward | Music Director", found);
+            Assert.DoesNotContain("John Reed", found);
+            On("tap", "label Cancel");
+
+            On("tap", "| John Reed |");
+            var detail = Until("full/c0000001-0000-0000-0000-000000000001__");
+            Assert.Contains("label Senior Pastor", detail);
+            Assert.Contains("label Pastor since 2011. (hold)", detail);
+            Pictures(detail).Single();
+            On("tap", "label pastor@grace.example.org");
+            Assert.Equal("mailto:pastor@grace.example.org", Opened());
+            On("tap", "label 555-201-0001");
+            phone.Run("Call");
+            Assert.Equal("tel:555-201-0001", Opened());
+            On("hold", "label Pastor since 2011.");
+            Assert.Equal("John Reed" + Environment.NewLine + "Pastor since 2011.", Clipboard.Text);
+            phone.Run("OK");
+            Assert.StartsWith("== ImageViewerPage", On("tap", "image /"));
+        }
+
+        [Fact]
+        public void J13_BirthdaysByMonthSearchOpensPerson()
+        {
+            Dashboard();
+            var list = On("tap", "button Birthdays");
+            Assert.Contains("group March", list);
+            Assert.Contains("row 14 | Anna Anders", list);
+            Assert.DoesNotContain("Walter", list);
+            var found = On("type", "entry BirthdaySearchBar", "noah");
+            Assert.Contains("group April", found);
+            Assert.DoesNotContain("Anna", found);
+            Assert.StartsWith("== PersonDetailPage: Noah Carter", On("tap", "| Noah Carter"));
+        }
+
+        [Fact]
+        public void J14_AnniversariesByMonthSearchOpensFamily()
+        {
+            Dashboard();
+            var list = On("tap", "button Anniversaries");
+            Assert.Contains("group June", list);
+            Assert.Contains("row 20 | Anna and Erik Anders", list);
+            var found = On("type", "entry AnniversarySearchBar", "brooks");
+            Assert.DoesNotContain("June", found);
+            Assert.StartsWith("== FamilyDetailPage: Brooks", On("tap", "| Ben and Gina Brooks"));
+        }
+
+        [Fact]
+        public void J15_AdditionalPagesSearchAndCaptionedPictures()
+        {
+            Dashboard();
+            var list = On("tap", "button Additional Pages");
+            Assert.Contains("row Vacation Bible School", list);
+            var found = On("type", "entry ActivityPageListSearchBar", "food");
+            Assert.DoesNotContain("Vacation", found);
+            Assert.Contains("row Food Pantry", found);
+            On("tap", "label Cancel");
+
+            var detail = On("tap", "row Vacation Bible School");
+            Assert.Contains("label A week of songs, stories and crafts in July.", detail);
+            Assert.Contains("label Opening day", detail);
+            Assert.Contains("label Craft time", detail);
+            Assert.Contains("label Closing program", detail);
+            Assert.Equal(3, Pictures(Until("90000001-0000-0000-0000-000000000103__20240105090000__720x720")).Length);
+        }
+
+        [Fact]
+        public void J16_ThumbnailsAfterSyncFullPicturesOnDemand()
+        {
+            Dashboard();
+            var thumbs = Path.Combine(home, "images", Grace.ToString(), "thumb");
+            Assert.Equal(13, Directory.GetFiles(thumbs, "*__tn__202x202.png").Length); // 90 x scale 3 x 75 %
+            var full = Path.Combine(home, "images", Grace.ToString(), "full", "a0000001-0000-0000-0000-000000000001__20240105090000__720x720.png");
+            Assert.False(File.Exists(full));
+
+            var rows = Pictures(On("tap", "button Families"));
+            Assert.Equal(3, rows.Length);
+            Assert.All(rows, r => Assert.StartsWith(thumbs, r));
+            On("tap", "| Anders |");
+            Assert.Equal(full, Pictures(Until(full)).Single());
+        }
+
+        [Fact]
+        public void SyncMergesChangedRowsDeletionsAndFamilyEmailsPhones()
+        {
+            Dashboard();
+            var store = service.Store;
+            store.EditRow(Grace, "Families", Anders, "LastName", "Andersen");
+            store.EditRow(Grace, "Persons", Guid.Parse("40000001-0000-0000-0000-000000000002"), "StatusTypeId", 99); // Erik
+            store.EditRow(Grace, "Families", Guid.Parse("30000001-0000-0000-0000-000000000003"), "StatusTypeId", 99); // Carter
+            store.EditRow(Grace, "FamilyEmails", Guid.Parse("e0000001-0000-0000-0000-000000000002"), "Email", "erik@work.example.org");
+            store.EditRow(Grace, "FamilyPhones", Guid.Parse("b0000001-0000-0000-0000-000000000001"), "Phone", "555-309-9999");
+            Assert.Contains("Directory has been refreshed!", On("tap", "toolbar Refresh"));
+
+            var list = On("tap", "button Families");
+            Assert.Contains("| Andersen | Anna", list);
+            Assert.DoesNotContain("Erik", list);
+            Assert.DoesNotContain("Carter", list);
+            var detail = On("tap", "| Andersen |");
+            Assert.Contains("label erik@work.example.org Work", detail);
+            Assert.Contains("label 555-309-9999 Home", detail);
+            Assert.Single(Regex.Matches(detail, "anna@example.org Home"));
+            Assert.DoesNotContain("erik@example.org", detail);
+            Assert.DoesNotContain("555-301-0001", detail);
+            phone.Run("back");
+            phone.Run("back");
+            Assert.DoesNotContain("Carol", On("tap", "button Birthdays"));
+        }
+    }
+}
