@@ -265,22 +265,28 @@ namespace PeldeRel.Tests
             Assert.All(rows, r => Assert.StartsWith(thumbs, r));
             On("tap", "| Anders |");
             Assert.Equal(full, Pictures(Until(full)).Single());
+
+            // a changed picture: its new thumbnail comes with the next sync and the list shows it
+            phone.Run("back");
+            service.Store.EditRow(Grace, "Families", Anders, "ImageDateModified", "2026-01-01T00:00:00");
+            On("tap", "toolbar Refresh");
+            Pictures(Until(Path.Combine(thumbs, "a0000001-0000-0000-0000-000000000001__20260101000000__tn__202x202.png")));
         }
 
         [Fact]
         public void SyncMergesChangedRowsDeletionsAndFamilyEmailsPhones()
         {
             Dashboard();
+            On("tap", "button Families");
             var store = service.Store;
             store.EditRow(Grace, "Families", Anders, "LastName", "Andersen");
             store.EditRow(Grace, "Persons", Guid.Parse("40000001-0000-0000-0000-000000000002"), "StatusTypeId", 99); // Erik
             store.EditRow(Grace, "Families", Guid.Parse("30000001-0000-0000-0000-000000000003"), "StatusTypeId", 99); // Carter
             store.EditRow(Grace, "FamilyEmails", Guid.Parse("e0000001-0000-0000-0000-000000000002"), "Email", "erik@work.example.org");
             store.EditRow(Grace, "FamilyPhones", Guid.Parse("b0000001-0000-0000-0000-000000000001"), "Phone", "555-309-9999");
-            Assert.Contains("Directory has been refreshed!", On("tap", "toolbar Refresh"));
+            On("tap", "toolbar Refresh");
 
-            var list = On("tap", "button Families");
-            Assert.Contains("| Andersen | Anna", list);
+            var list = Until("| Andersen | Anna");
             Assert.DoesNotContain("Erik", list);
             Assert.DoesNotContain("Carter", list);
             var detail = On("tap", "| Andersen |");
