@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using PeldeRel.Models;
@@ -209,12 +210,32 @@ namespace PeldeRel.Data
         }
 
         /// <summary>
+        /// Posts a body as JSON and hands back the service's answer.
+        /// </summary>
+        protected async Task<HttpResponseMessage> PostJson(HttpClient client, string requestUri, object body)
+        {
+            var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, requestUri) { Content = content })
+            {
+                return await client.SendAsync(requestMessage);
+            }
+        }
+
+        /// <summary>
         /// Keeps the access token of a sign-in answer and when it expires.
         /// </summary>
-        protected void SaveAccessToken(string accessToken, int expiresIn)
+        protected void SaveAccessToken(string responseString)
         {
-            ((App)Application.Current).UserPropertyAccessToken = accessToken;
-            ((App)Application.Current).UserPropertyAccessTokenExpiresUtc = DateTime.UtcNow.AddSeconds(expiresIn);
+            var responseToken = JsonConvert.DeserializeObject<ResponseToken>(responseString);
+            ((App)Application.Current).UserPropertyAccessToken = responseToken.access_token;
+            ((App)Application.Current).UserPropertyAccessTokenExpiresUtc = DateTime.UtcNow.AddSeconds(responseToken.expires_in);
+        }
+
+        class ResponseToken
+        {
+            public string access_token { get; set; }
+            public string token_type { get; set; }
+            public int expires_in { get; set; }
         }
 
         protected bool IsConnectedAndAllowed()

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using PeldeRel.Models;
 using Newtonsoft.Json;
@@ -23,37 +22,26 @@ namespace PeldeRel.Data
             var username = await ((App)Application.Current).UserPropertyUsername();
             var password = await ((App)Application.Current).UserPropertyPassword();
 
-            var mfaConfirmRequest = new RequestBody { Username = username, Password = password, Code = code };
-            string json = JsonConvert.SerializeObject(mfaConfirmRequest);
-            var content = new StringContent(json, Encoding.UTF8, "application/json");
+            HttpResponseMessage response = await PostJson(client, App.UrlMfaConfirm(), new RequestBody { Username = username, Password = password, Code = code });
+            string responseString = await response.Content.ReadAsStringAsync();
 
-            string requestUri = App.UrlMfaConfirm();
-            using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, requestUri))
+            if (response.StatusCode == HttpStatusCode.OK)
             {
-                requestMessage.Content = content;
-
-                HttpResponseMessage response = await client.SendAsync(requestMessage);
-                string responseString = await response.Content.ReadAsStringAsync();
-
-                if (response.StatusCode == HttpStatusCode.OK)
+                SaveAccessToken(responseString);
+                await ((App)Application.Current).SetUserPropertyMfaCode(code);
+                await Application.Current.SavePropertiesAsync();
+                return new MfaConfirmStatus { Success = true, StatusCode = response.StatusCode };
+            }
+            else
+            {
+                try
                 {
-                    var responseToken = JsonConvert.DeserializeObject<ResponseToken>(responseString);
-                    SaveAccessToken(responseToken.access_token, responseToken.expires_in);
-                    await ((App)Application.Current).SetUserPropertyMfaCode(code);
-                    await Application.Current.SavePropertiesAsync();
-                    return new MfaConfirmStatus { Success = true, StatusCode = response.StatusCode };
+                    var responseFail = JsonConvert.DeserializeObject<ResponseFail>(responseString);
+                    return new MfaConfirmStatus { Success = false, StatusCode = response.StatusCode, Message = responseFail.Message };
                 }
-                else
+                catch
                 {
-                    try
-                    {
-                        var responseFail = JsonConvert.DeserializeObject<ResponseFail>(responseString);
-                        return new MfaConfirmStatus { Success = false, StatusCode = response.StatusCode, Message = responseFail.Message };
-                    }
-                    catch
-                    {
-                        return new MfaConfirmStatus { Success = false, StatusCode = response.StatusCode };
-                    }
+                    return new MfaConfirmStatus { Success = false, StatusCode = response.StatusCode };
                 }
             }
         }

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 
@@ -16,29 +15,19 @@ namespace PeldeRel.Data
 
             HttpClient client = GetHttpClient();
 
-            var reportProblemRequest = new RequestBody { Description = description };
-            string json = JsonConvert.SerializeObject(reportProblemRequest);
-            var content = new StringContent(json, Encoding.UTF8, "application/json");
+            HttpResponseMessage response = await PostJson(client, App.UrlReportProblem(), new RequestBody { Description = description });
 
-            string requestUri = App.UrlReportProblem();
-            using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, requestUri))
+            if (response.StatusCode != System.Net.HttpStatusCode.OK)
             {
-                requestMessage.Content = content;
-
-                HttpResponseMessage response = await client.SendAsync(requestMessage);
-
-                if (response.StatusCode != System.Net.HttpStatusCode.OK)
+                ResponseFail responseFail = null;
+                try
                 {
-                    ResponseFail responseFail = null;
-                    try
-                    {
-                        responseFail = JsonConvert.DeserializeObject<ResponseFail>(await response.Content.ReadAsStringAsync());
-                    }
-                    catch
-                    {
-                    }
-                    throw new System.Exception($"{response.StatusCode} {responseFail?.Message ?? "Unable to send the report."}");
+                    responseFail = JsonConvert.DeserializeObject<ResponseFail>(await response.Content.ReadAsStringAsync());
                 }
+                catch
+                {
+                }
+                throw new System.Exception($"{response.StatusCode} {responseFail?.Message ?? "Unable to send the report."}");
             }
         }
 

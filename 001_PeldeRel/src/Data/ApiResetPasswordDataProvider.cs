@@ -1,5 +1,4 @@
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using PeldeRel.Models;
 using Newtonsoft.Json;
@@ -17,32 +16,22 @@ namespace PeldeRel.Data
 
             HttpClient client = GetHttpClient();
 
-            var resetPasswordRequest = new RequestBody { Email = email };
-            string json = JsonConvert.SerializeObject(resetPasswordRequest);
-            var content = new StringContent(json, Encoding.UTF8, "application/json");
+            HttpResponseMessage response = await PostJson(client, App.UrlForgotPassword(), new RequestBody { Email = email });
 
-            string requestUri = App.UrlForgotPassword();
-            using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, requestUri))
+            if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                requestMessage.Content = content;
-
-                HttpResponseMessage response = await client.SendAsync(requestMessage);
-
-                if (response.StatusCode == System.Net.HttpStatusCode.OK)
+                return new ResetPasswordStatus { Success = true, StatusCode = response.StatusCode };
+            }
+            else
+            {
+                try
                 {
-                    return new ResetPasswordStatus { Success = true, StatusCode = response.StatusCode };
+                    var responseFail = JsonConvert.DeserializeObject<ResponseFail>(await response.Content.ReadAsStringAsync());
+                    return new ResetPasswordStatus { Success = false, StatusCode = response.StatusCode, Error = responseFail.error, ErrorDescription = responseFail.error_description };
                 }
-                else
+                catch
                 {
-                    try
-                    {
-                        var responseFail = JsonConvert.DeserializeObject<ResponseFail>(await response.Content.ReadAsStringAsync());
-                        return new ResetPasswordStatus { Success = false, StatusCode = response.StatusCode, Error = responseFail.error, ErrorDescription = responseFail.error_description };
-                    }
-                    catch
-                    {
-                        return new ResetPasswordStatus { Success = false, StatusCode = response.StatusCode };
-                    }
+                    return new ResetPasswordStatus { Success = false, StatusCode = response.StatusCode };
                 }
             }
         }

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using PeldeRel.Models;
 using Newtonsoft.Json;
@@ -21,35 +20,25 @@ namespace PeldeRel.Data
             if (httpClient == null)
                 return null;
 
-            var updatePasswordRequest = new RequestBody { OldPassword = oldPassword, NewPassword = newPassword, ConfirmPassword = confirmPassword };
-            string json = JsonConvert.SerializeObject(updatePasswordRequest);
-            var content = new StringContent(json, Encoding.UTF8, "application/json");
+            HttpResponseMessage response = await PostJson(httpClient, App.UrlUpdatePassword(), new RequestBody { OldPassword = oldPassword, NewPassword = newPassword, ConfirmPassword = confirmPassword });
 
-            string requestUri = App.UrlUpdatePassword();
-            using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, requestUri))
+            if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
-                requestMessage.Content = content;
-
-                HttpResponseMessage response = await httpClient.SendAsync(requestMessage);
-
-                if (response.StatusCode == System.Net.HttpStatusCode.OK)
-                {
-                    return new UpdatePasswordStatus { Success = true, StatusCode = response.StatusCode };
-                }
-                if (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-                {
-                    MessagingCenter.Send(new Messaging.SignOutSender(), Messaging.SignOutSender.SignOut);
-                    return null;
-                }
-                try
-                {
-                    var responseFail = JsonConvert.DeserializeObject<ResponseFail>(await response.Content.ReadAsStringAsync());
-                    return new UpdatePasswordStatus { Success = false, StatusCode = response.StatusCode, Message = responseFail.Message };
-                }
-                catch
-                {
-                    return new UpdatePasswordStatus { Success = false, StatusCode = response.StatusCode };
-                }
+                return new UpdatePasswordStatus { Success = true, StatusCode = response.StatusCode };
+            }
+            if (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            {
+                MessagingCenter.Send(new Messaging.SignOutSender(), Messaging.SignOutSender.SignOut);
+                return null;
+            }
+            try
+            {
+                var responseFail = JsonConvert.DeserializeObject<ResponseFail>(await response.Content.ReadAsStringAsync());
+                return new UpdatePasswordStatus { Success = false, StatusCode = response.StatusCode, Message = responseFail.Message };
+            }
+            catch
+            {
+                return new UpdatePasswordStatus { Success = false, StatusCode = response.StatusCode };
             }
         }
 
