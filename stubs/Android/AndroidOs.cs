@@ -96,18 +96,9 @@ namespace Android.Content
 
     public class Intent
     {
-        readonly Dictionary<string, string> extras = new Dictionary<string, string>();
-
-        public Intent() { }
         public Intent(string action) => Action = action;
 
         public string Action { get; set; }
-        public Intent PutExtra(string name, string value)
-        {
-            extras[name] = value;
-            return this;
-        }
-        public string GetStringExtra(string name) => extras.TryGetValue(name, out var value) ? value : null;
     }
 }
 

@@ -11,29 +11,13 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Android.Content;
 
-namespace Android.Net
-{
-    public sealed class Uri
-    {
-        readonly string text;
-
-        Uri(string text) => this.text = text;
-
-        public static Uri Parse(string uriString) => new Uri(uriString);
-
-        public override string ToString() => text;
-    }
-}
-
 namespace Android.Webkit
 {
     public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Timeout = -8 }
 
     public interface IWebResourceRequest
     {
-        Android.Net.Uri Url { get; }
         bool IsForMainFrame { get; }
-        string Method { get; }
     }
 
     public class WebResourceResponse
@@ -51,7 +35,6 @@ namespace Android.Webkit
     public class WebSettings
     {
         public bool JavaScriptEnabled { get; set; }
-        public bool DomStorageEnabled { get; set; }
     }
 
     public class WebViewClient
@@ -111,7 +94,7 @@ namespace Android.Webkit
                 Text = WebUtility.HtmlDecode(Regex.Replace(body, "<[^>]*>", "")).Trim();
                 if (!response.IsSuccessStatusCode)
                 {
-                    client?.OnReceivedHttpError(this, new Request(Url, request.Method.Method), new WebResourceResponse((int)response.StatusCode, response.ReasonPhrase));
+                    client?.OnReceivedHttpError(this, new Request(), new WebResourceResponse((int)response.StatusCode, response.ReasonPhrase));
                 }
                 client?.OnPageFinished(this, Url);
             }
@@ -127,15 +110,7 @@ namespace Android.Webkit
 
         sealed class Request : IWebResourceRequest
         {
-            public Request(string url, string method)
-            {
-                Url = Android.Net.Uri.Parse(url);
-                Method = method;
-            }
-
-            public Android.Net.Uri Url { get; }
             public bool IsForMainFrame => true;
-            public string Method { get; }
         }
     }
 }

@@ -197,7 +197,7 @@ namespace PeldeRel.Tests
             Launch();
             var activity = (PeldeRel.Droid.MainActivity)phone.Activity;
             var answers = new List<(int, Result, Intent)>();
-            var picked = new Intent().PutExtra("picked", "photo.png");
+            var picked = new Intent("android.intent.action.VIEW");
             activity.StartActivity(new Intent("android.intent.action.PICK"), 42, (code, result, data) => answers.Add((code, result, data)));
             phone.AnswerActivity(Result.Ok, picked);
             Assert.Equal((42, Result.Ok, picked), Assert.Single(answers));
