@@ -40,6 +40,16 @@ namespace PeldeRel.Tests
             Assert.Contains("You must supply a password", On("tap", "button Sign In"));
             phone.Run("1");
 
+            // a refused directory, then another account on the same page gets its own directories
+            On("type", "entry EmailAddressEntry", "dave@example.org");
+            On("type", "entry PasswordEntry", "Sunday2026!");
+            Assert.Contains("has not enabled the Directory Member App", On("tap", "button Sign In"));
+            phone.Run("Ok");
+            On("type", "entry EmailAddressEntry", "erin@example.org");
+            Assert.Contains("the account associated with it is not active", On("tap", "button Sign In"));
+            phone.Run("Ok");
+
+            On("type", "entry EmailAddressEntry", "anna@example.org");
             On("type", "entry PasswordEntry", "Wrong2026!");
             var refused = On("tap", "button Sign In");
             Assert.Contains("!! alert: Sign In Unsuccessful", refused);

@@ -222,13 +222,15 @@ namespace PeldeRel.Data
         }
 
         /// <summary>
-        /// Keeps the access token of a sign-in answer and when it expires.
+        /// Keeps the access token of a sign-in answer and when it expires; the kept authenticated client,
+        /// which carries the earlier token, goes.
         /// </summary>
         protected void SaveAccessToken(string responseString)
         {
             var responseToken = JsonConvert.DeserializeObject<ResponseToken>(responseString);
             ((App)Application.Current).UserPropertyAccessToken = responseToken.access_token;
             ((App)Application.Current).UserPropertyAccessTokenExpiresUtc = DateTime.UtcNow.AddSeconds(responseToken.expires_in);
+            _httpClientAuthenticated = null;
         }
 
         class ResponseToken
