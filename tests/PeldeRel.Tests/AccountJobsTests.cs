@@ -93,7 +93,11 @@ namespace PeldeRel.Tests
             }
             Assert.StartsWith("== WelcomePage", On("tap", "button Cancel"));
 
-            SignIn("carol@example.org", "Sunday2026!");
+            // After a refused account on the same page, the confirmed code gets carol's own directories.
+            Assert.Contains("has not enabled the Directory Member App", SignIn("dave@example.org", "Sunday2026!"));
+            phone.Run("1");
+            On("type", "entry EmailAddressEntry", "carol@example.org");
+            On("tap", "button Sign In");
             var sent = Regex.Matches(Outbox, @"code is (\d{6})").Last().Groups[1].Value;
             On("type", "MfaCodeEntry", sent);
             Assert.Contains("Grace Chapel Member Directory 2024", On("tap", "button Verify"));
