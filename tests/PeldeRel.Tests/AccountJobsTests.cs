@@ -91,6 +91,16 @@ namespace PeldeRel.Tests
                 On("type", "MfaCodeEntry", code);
                 Alerts("button Verify", says);
             }
+            // The confirmation's network failure is an alert, not a crash.
+            phone.Run("network none");
+            On("type", "MfaCodeEntry", "123456");
+            Assert.Contains("Unable to sign in. Unable to connect to a network.", On("tap", "button Verify"));
+            while (phone.Screen.Contains("!! alert:"))
+            {
+                phone.Run("1"); // welcome pages of earlier launches in this process may say it too
+            }
+            phone.Run("network wifi");
+            Assert.Empty(phone.Crashes);
             Assert.StartsWith("== WelcomePage", On("tap", "button Cancel"));
 
             // After a refused account on the same page, the confirmed code gets carol's own directories.

@@ -173,14 +173,21 @@ namespace PeldeRel.Pages
                 return;
             }
 			
-            ApiMfaCodeDataProvider mfaCodeDataProvider = new ApiMfaCodeDataProvider();
-            var mfaCodeConfirmStatus = await mfaCodeDataProvider.MfaConfirm(mfaCode);
+            try
+            {
+                ApiMfaCodeDataProvider mfaCodeDataProvider = new ApiMfaCodeDataProvider();
+                var mfaCodeConfirmStatus = await mfaCodeDataProvider.MfaConfirm(mfaCode);
 
-            if(mfaCodeConfirmStatus.Success){
-                HideMfaUI();
-                await LoadDirectoryAndNavigateToMenu();
-            } else {
-                await DisplayAlert("", mfaCodeConfirmStatus.Message, "Ok");
+                if(mfaCodeConfirmStatus.Success){
+                    HideMfaUI();
+                    await LoadDirectoryAndNavigateToMenu();
+                } else {
+                    await DisplayAlert("", mfaCodeConfirmStatus.Message, "Ok");
+                }
+            }
+            catch (Exception ex)
+            {
+                HandleSignInException(ex);
             }
         }
 
@@ -215,7 +222,7 @@ namespace PeldeRel.Pages
 
             if (!signInStatus.Success && !signInStatus.MfaRequired)
             {
-                if (!string.IsNullOrEmpty(signInStatus.Error))
+                if (!string.IsNullOrEmpty(signInStatus.ErrorDescription))
                 {
                     await DisplayAlert("Sign In Unsuccessful", signInStatus.ErrorDescription ?? "", "Ok");
                 }
