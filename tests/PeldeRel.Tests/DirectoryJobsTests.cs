@@ -5,7 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
+using PeldeRel.Messaging;
 using Xamarin.Essentials;
+using Xamarin.Forms;
 using Xunit;
 
 namespace PeldeRel.Tests
@@ -45,6 +48,22 @@ namespace PeldeRel.Tests
 
         string Opened() => Launcher.Opened.Last();
 
+        static Page Top => ((FlyoutPage)Application.Current.MainPage).Detail.Navigation.NavigationStack.Last();
+
+        static Task<bool> OnMain(Action work) => OnMain(() => { work(); return Task.FromResult(true); });
+
+        /// <summary>Pulls the top page's list down with no network: after the alert the list stops refreshing.</summary>
+        async Task PullWithoutNetwork(string listName)
+        {
+            var list = Top.FindByName<ListView>(listName);
+            phone.Run("network none");
+            await OnMain(list.BeginRefresh);
+            Assert.Contains("!! alert: You are not connected to the internet.", phone.Run("look"));
+            phone.Run("Ok");
+            Assert.False(list.IsRefreshing);
+            phone.Run("network wifi");
+        }
+
         [Fact]
         public void J8_DashboardFirstSyncSettingsAndRefresh()
         {
@@ -81,7 +100,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J9_FamiliesSearchPickerDetailTapsAndPicture()
+        public async Task J9_FamiliesSearchPickerDetailTapsAndPicture()
         {
             Dashboard();
             var list = On("tap", "button Families");
@@ -93,12 +112,16 @@ namespace PeldeRel.Tests
             Assert.DoesNotContain("| Anders |", On("type", "entry FamilySearchBar", "zzz"));
             Assert.Contains("| Anders |", On("tap", "label Cancel"));
 
+            // a family with no last name leaves the others listed and the picker working
+            service.Store.EditRow(Grace, "Families", Guid.Parse("30000001-0000-0000-0000-000000000002"), "LastName", "");
+            On("tap", "toolbar Refresh");
+            Assert.Contains("| Carter |", Until("toolbar Refresh" + Environment.NewLine));
             var picker = On("tap", "button ABC");
             Assert.Contains("button C\n", picker.Replace("\r", ""));
             Assert.Contains("button D (disabled)", picker);
-            Assert.StartsWith("== FamilyListPage", On("tap", "button C"));
-            On("tap", "toolbar Refresh");
-            Until("toolbar Refresh" + Environment.NewLine);
+            var scrolled = On("tap", "button C");
+            Assert.StartsWith("== FamilyListPage", scrolled);
+            Assert.DoesNotContain("!! alert", scrolled);
 
             Assert.StartsWith("== FamilyDetailPage: Anders", On("tap", "| Anders |"));
             var detail = Until("full/a0000001-0000-0000-0000-000000000001__");
@@ -124,7 +147,16 @@ namespace PeldeRel.Tests
 
             var viewer = On("tap", "image /");
             Assert.StartsWith("== ImageViewerPage", viewer);
+            var zoom = (ContentView)((Grid)((ContentPage)Top).Content).Children.Single();
+            var screen = new Rectangle(0, 0, 360, 780); // laid out as the phone's screen
+            await OnMain(() => { zoom.Layout(screen); zoom.Content.Layout(screen); });
             Assert.Contains("(zoom 2.5)", On("pinch", "image /", "2.5"));
+            // a pan after the pinch goes on from where the pinch left the picture
+            var pinched = zoom.Content.TranslationX;
+            Assert.True(pinched < 0);
+            var pan = (IPanGestureController)zoom.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
+            await OnMain(() => { pan.SendPanStarted(zoom, 1); pan.SendPan(zoom, 10, 0, 1); pan.SendPanCompleted(zoom, 1); });
+            Assert.Equal(pinched + 10, zoom.Content.TranslationX);
             phone.Run("back");
             Assert.StartsWith("== GroupDetailPage: Youth Group", On("tap", "label Youth Group"));
         }
@@ -180,6 +212,27 @@ namespace PeldeRel.Tests
         {
             Dashboard();
             var list = On("tap", "button Staff");
+
+            // a refresh that ends while a staff member is open: back on the list, Refresh works again
+            using (var release = new ManualResetEventSlim())
+            using (var ended = new ManualResetEventSlim())
+            {
+                var held = new SemaphoreSlim(0);
+                var slowService = new Thread(() => { lock (service.Store.Lock) { held.Release(); release.Wait(); } });
+                slowService.Start();
+                held.Wait();
+                phone.IdleTimeout = TimeSpan.FromSeconds(1);
+                Assert.Contains("toolbar Refresh (disabled)", On("tap", "toolbar Refresh"));
+                On("tap", "| John Reed |");
+                MessagingCenter.Subscribe<SyncImagesEndSender>(this, "SyncImagesEnd", _ => ended.Set());
+                release.Set();
+                slowService.Join();
+                phone.IdleTimeout = TimeSpan.FromSeconds(60);
+                Assert.True(ended.Wait(TimeSpan.FromSeconds(30)));
+                MessagingCenter.Unsubscribe<SyncImagesEndSender>(this, "SyncImagesEnd");
+                Assert.Contains("toolbar Refresh" + Environment.NewLine, phone.Run("back"));
+            }
+
             Assert.Contains("label Sunday worship 9:00 and 11:00", list);
             Assert.Contains("group Office", list);
             Assert.Equal(3, Pictures(list).Length);
@@ -220,10 +273,11 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J14_AnniversariesByMonthSearchOpensFamily()
+        public async Task J14_AnniversariesByMonthSearchOpensFamily()
         {
             Dashboard();
             var list = On("tap", "button Anniversaries");
+            await PullWithoutNetwork("AnniversaryListView");
             Assert.Contains("group June", list);
             Assert.Contains("row 20 | Anna and Erik Anders", list);
             var found = On("type", "entry AnniversarySearchBar", "brooks");
@@ -232,10 +286,11 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J15_AdditionalPagesSearchAndCaptionedPictures()
+        public async Task J15_AdditionalPagesSearchAndCaptionedPictures()
         {
             Dashboard();
             var list = On("tap", "button Additional Pages");
+            await PullWithoutNetwork("ActivityPageListView");
             Assert.Contains("row Vacation Bible School", list);
             var found = On("type", "entry ActivityPageListSearchBar", "food");
             Assert.DoesNotContain("Vacation", found);

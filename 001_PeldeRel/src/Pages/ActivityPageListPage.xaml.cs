@@ -52,7 +52,7 @@ namespace PeldeRel.Pages
 
             MobileAnalytics.TrackNavigation(nameof(ActivityPageListPage));
 
-            if (_isFirstLoad)
+            if (_isFirstLoad || ActivityPageListView.IsRefreshing)
             {
                 await PopulateActivityPageListAsync();
                 _isFirstLoad = false;
@@ -151,6 +151,7 @@ namespace PeldeRel.Pages
                 {
                     var alert = App.DisplayAlertMessageNoNetwork();
                     await DisplayAlert(alert.Title, alert.Message, alert.Cancel);
+                    ActivityPageListView.EndRefresh();
                     return;
                 }
 

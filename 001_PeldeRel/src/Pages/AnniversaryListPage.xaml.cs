@@ -66,7 +66,7 @@ namespace PeldeRel.Pages
 		{
 			base.OnAppearing();
 			MobileAnalytics.TrackNavigation("AnniversaryListPage");
-			if (_isFirstLoad)
+			if (_isFirstLoad || AnniversaryListView.IsRefreshing)
 			{
 				await ShowAnniversaryList();
 				_isFirstLoad = false;
@@ -142,6 +142,7 @@ namespace PeldeRel.Pages
 				{
 					var alert = App.DisplayAlertMessageNoNetwork();
 					await DisplayAlert(alert.Title, alert.Message, alert.Cancel);
+					AnniversaryListView.EndRefresh();
 				}
 				else
 				{

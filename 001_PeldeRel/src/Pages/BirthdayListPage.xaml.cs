@@ -82,7 +82,7 @@ namespace PeldeRel.Pages
             base.OnAppearing();
             MobileAnalytics.TrackNavigation(nameof(BirthdayListPage));
 
-            if (_isFirstLoad)
+            if (_isFirstLoad || BirthdayListView.IsRefreshing)
             {
                 await ShowBirthdayList();
                 _isFirstLoad = false;
@@ -177,6 +177,7 @@ namespace PeldeRel.Pages
                     var message = App.DisplayAlertMessageNoNetwork();
                     await DisplayAlert(message.Title, message.Message,
                         message.Cancel);
+                    BirthdayListView.EndRefresh();
                     return;
                 }
 

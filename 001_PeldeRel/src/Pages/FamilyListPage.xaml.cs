@@ -74,8 +74,8 @@ namespace PeldeRel.Pages
 			base.OnAppearing();
 			// track page navigation
 			MobileAnalytics.TrackNavigation("FamilyListPage");
-			// Populate of Family grid
-			if (_isFirstLoad)
+			// Populate of Family grid, and again when a refresh ended while the page was hidden
+			if (_isFirstLoad || FamiliesListView.IsRefreshing)
 			{
 				await PopulateFamilyList();
 				_isFirstLoad = false;
@@ -100,13 +100,13 @@ namespace PeldeRel.Pages
 		/// <returns>The populate family list.</returns>
 		private async Task PopulateFamilyList()
 		{
-			// Disable refresh requests
-			DisableRefreshDirectoryRequest();
 			var isSignedIn = await Utility.IsSignedIn();
 			if (!isSignedIn)
 			{
 				return;
 			}
+			// Disable refresh requests
+			DisableRefreshDirectoryRequest();
 			var directoryId = App.DirectoryId;
 			try
 			{
@@ -123,7 +123,7 @@ namespace PeldeRel.Pages
 					_indexedFamilyKeys = null;
 					var indexedFamilyItems = new Dictionary<string, Family>();
 					foreach (var family in _families) {
-						if (!indexedFamilyItems.ContainsKey(family.LastName[0].ToString().ToUpper())) {
+						if (!string.IsNullOrEmpty(family.LastName) && !indexedFamilyItems.ContainsKey(family.LastName[0].ToString().ToUpper())) {
 							indexedFamilyItems.Add(family.LastName[0].ToString().ToUpper(), family);
 						}
 					}
@@ -193,6 +193,7 @@ namespace PeldeRel.Pages
 				{
 					var alert = App.DisplayAlertMessageNoNetwork();
 					await DisplayAlert(alert.Title, alert.Message, alert.Cancel);
+					FamiliesListView.EndRefresh();
 					return;
 				}
 				// Disable refresh requests
@@ -305,7 +306,7 @@ namespace PeldeRel.Pages
 					Family family = null;
 					lock (LockObject)
 					{
-						family = _families.FirstOrDefault(e => e.LastName[0].ToString().ToUpper() == selection);
+						family = _families.FirstOrDefault(e => !string.IsNullOrEmpty(e.LastName) && e.LastName[0].ToString().ToUpper() == selection);
 					}
 					if (family != null) {
 						Device.StartTimer(TimeSpan.FromMilliseconds(20), () =>

@@ -63,7 +63,7 @@ namespace PeldeRel.Pages
       NoGroupsLabel.Text = "There are no " + groupLabelPlural.ToLower() + " created yet. Contact your " + churchLabel + " administrator to create one today!";
       MobileAnalytics.TrackNavigation("GroupListPage");
 
-      if (_isFirstLoad)
+      if (_isFirstLoad || GroupsListView.IsRefreshing)
       {
         await PopulateGroupsListAsync();
         _isFirstLoad = false;
@@ -179,6 +179,7 @@ namespace PeldeRel.Pages
         {
           DisplayAlertMessage alert = App.DisplayAlertMessageNoNetwork();
           await DisplayAlert(alert.Title, alert.Message, alert.Cancel);
+          GroupsListView.EndRefresh();
           return;
         }
 

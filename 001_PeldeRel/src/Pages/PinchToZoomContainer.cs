@@ -32,8 +32,8 @@ namespace PeldeRel.Pages
                     break;
 
                 case GestureStatus.Completed:
-                    x = Content.TranslationX;
-                    y = Content.TranslationY;
+                    x = xOffset = Content.TranslationX;
+                    y = yOffset = Content.TranslationY;
                     break;
             }
         }
@@ -72,8 +72,8 @@ namespace PeldeRel.Pages
 
             if (e.Status == GestureStatus.Completed)
             {
-                xOffset = Content.TranslationX;
-                yOffset = Content.TranslationY;
+                xOffset = x = Content.TranslationX;
+                yOffset = y = Content.TranslationY;
             }
         }
     }

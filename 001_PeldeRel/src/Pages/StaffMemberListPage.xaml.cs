@@ -78,7 +78,7 @@ namespace PeldeRel.Pages
 
             MobileAnalytics.TrackNavigation(nameof(StaffMemberListPage));
 
-            if (_isFirstLoad)
+            if (_isFirstLoad || StaffMemberListView.IsRefreshing)
             {
                 await ShowPageData();
                 _isFirstLoad = false;
@@ -191,6 +191,7 @@ namespace PeldeRel.Pages
                 {
                     var alert = App.DisplayAlertMessageNoNetwork();
                     await DisplayAlert(alert.Title, alert.Message, alert.Cancel);
+                    StaffMemberListView.EndRefresh();
                     return;
                 }
 
