@@ -1367,7 +1367,7 @@ namespace PeldeRel
                 // prepare info
                 var info = new StringBuilder();
                 // app info
-                info.AppendLine($"Username: {((App)App.Current).UserPropertyUsername()?.ToString()}");
+                info.AppendLine($"Username: {((App)App.Current).UserPropertyUsername().Result}");
                 // These lines are written into a plain-text attachment, each value on its own
                 // line. A null customer or directory id prints as an empty value.
                 info.AppendLine($"Customer ID: {((App) App.Current).UserPropertyCustomerId.ToString()}");

@@ -121,9 +121,11 @@ namespace PeldeRel.Data
                     {
                         httpClient.DefaultRequestHeaders.Add("x-database-version", databaseVersion.ToString());
                     }
-
-                    // Ensure the database version is set.
-                    httpClient.DefaultRequestHeaders.Add("x-database-version", App.DatabaseVersion.ToString());
+                    else
+                    {
+                        // Ensure the database version is set.
+                        httpClient.DefaultRequestHeaders.Add("x-database-version", App.DatabaseVersion.ToString());
+                    }
 
                     // Add the app version and build.
                     httpClient.DefaultRequestHeaders.Add("x-app-version", DeviceInfo.VersionString);

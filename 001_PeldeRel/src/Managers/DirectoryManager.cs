@@ -218,7 +218,10 @@ namespace PeldeRel.Managers
 
         internal async Task CancelSyncImages()
         {
-            _cancellationTokenSource?.Cancel();
+            lock (LockObject)
+            {
+                _cancellationTokenSource?.Cancel();
+            }
             if (_syncImagesTask != null)
             {
                 await _syncImagesTask;

@@ -104,10 +104,7 @@ namespace PeldeRel.Pages
 
             GroupMembersListView.ItemsSource = null;
             _groupMembers = GroupDataProvider.Instance.ListGroupMembers(_group.GroupId).OrderBy(o => o.Name).ToList();
-            if (_groupMembers.Count == 0)
-            {
-                NoGroupMembersLabel.IsVisible = true;
-            }
+            NoGroupMembersLabel.IsVisible = _groupMembers.Count == 0;
             PopulateGroupMembersListView(_groupMembers);
         }
 

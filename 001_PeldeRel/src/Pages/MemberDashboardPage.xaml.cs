@@ -163,7 +163,11 @@ namespace PeldeRel.Pages
             }
             finally
             {
-                EnableRefreshDirectoryRequest();
+                // A sync still running is left to the call that started it, which re-enables refresh when it ends.
+                if (!DirectoryManager.Instance.IsRunning)
+                {
+                    EnableRefreshDirectoryRequest();
+                }
 
                 HideViewDuringInitialSync(false);
             }

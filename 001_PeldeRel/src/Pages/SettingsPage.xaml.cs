@@ -100,19 +100,19 @@ namespace PeldeRel.Pages
         private async void PhotoResolutionButtonLow_Clicked(object sender, EventArgs e)
         {
             await ChangeImageQuality(50);
-            SetPhotoResolutionDescriptionTextAndButtonState(50);
+            SetPhotoResolutionDescriptionTextAndButtonState(((App) Application.Current).UserPropertyImageQualityPercentage);
         }
 
         private async void PhotoResolutionButtonNormal_Clicked(object sender, EventArgs e)
         {
             await ChangeImageQuality(75);
-            SetPhotoResolutionDescriptionTextAndButtonState(75);
+            SetPhotoResolutionDescriptionTextAndButtonState(((App) Application.Current).UserPropertyImageQualityPercentage);
         }
 
         private async void PhotoResolutionButtonHigh_Clicked(object sender, EventArgs e)
         {
             await ChangeImageQuality(100);
-            SetPhotoResolutionDescriptionTextAndButtonState(100);
+            SetPhotoResolutionDescriptionTextAndButtonState(((App) Application.Current).UserPropertyImageQualityPercentage);
         }
 
         private async void DeleteUserAccountButton_Click(object sender, EventArgs e)

@@ -43,7 +43,7 @@ namespace PeldeRel.Pages
 
             
             // Track page
-            MobileAnalytics.TrackNavigation("CreateLoginPage");
+            MobileAnalytics.TrackNavigation("UpdatePasswordPage");
         }
 
         async void ChangePasswordButton_Clicked(object sender, EventArgs e)
