@@ -224,7 +224,7 @@ namespace PeldeRel.Pages
             {
                 if (!string.IsNullOrEmpty(signInStatus.ErrorDescription))
                 {
-                    await DisplayAlert("Sign In Unsuccessful", signInStatus.ErrorDescription ?? "", "Ok");
+                    await DisplayAlert("Sign In Unsuccessful", signInStatus.ErrorDescription, "Ok");
                 }
                 else
                 {
