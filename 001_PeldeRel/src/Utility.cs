@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Collections.Generic;
 using PeldeRel.Data;
@@ -229,7 +230,7 @@ namespace PeldeRel
                 return "The MFA code must be 6 characters.";
             }
 
-            if (!int.TryParse(code, out int _))
+            if (!int.TryParse(code, NumberStyles.None, CultureInfo.InvariantCulture, out int _))
             {
 				return "The MFA code must only contain numbers.";
 			}

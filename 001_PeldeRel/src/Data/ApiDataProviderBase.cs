@@ -164,13 +164,13 @@ namespace PeldeRel.Data
 
                     _httpClientAuthenticated = httpClient;
                 }
+
+                return _httpClientAuthenticated;
             }
             finally
             {
                 MutexForHttpClientAuthenticated.Release();
             }
-
-            return _httpClientAuthenticated;
         }
 
         /// <summary>

@@ -284,12 +284,12 @@ namespace PeldeRel.Pages
             }
         }
 
-        private void FamilyDetails_LongPressing(object o)
+        private async void FamilyDetails_LongPressing(object o)
         {
             var item = (FamilyDetailsListItem)o;
             var data = item.Data;
 
-            Xamarin.Essentials.Clipboard.SetTextAsync(data);
+            await Xamarin.Essentials.Clipboard.SetTextAsync(data);
 
             if (Xamarin.Essentials.Clipboard.HasText)
             {

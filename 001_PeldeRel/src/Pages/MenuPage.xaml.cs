@@ -94,8 +94,6 @@ namespace PeldeRel.Pages
                             var title = await DisplayActionSheet("Which directory would you like to view?", "Cancel", null, directories.Select(s => s.Title).ToArray());
                             if (!String.IsNullOrEmpty(title) && title != "Cancel")
                             {
-                                await DirectoryManager.Instance.CancelSyncImages();
-
                                 var dir = directories.Single(s => s.Title == title);
                                 if (!dir.CustomerActive)
                                 {
@@ -107,6 +105,8 @@ namespace PeldeRel.Pages
                                 }
                                 else
                                 {
+                                    await DirectoryManager.Instance.CancelSyncImages();
+
                                     ((App)Application.Current).UserPropertySelectedDirectoryId = dir.DirectoryId;
                                     ((App)Application.Current).UserPropertyCustomerId = dir.CustomerId;
                                     await Application.Current.SavePropertiesAsync();

@@ -278,13 +278,13 @@ namespace PeldeRel.Pages
 			}
 		}
 
-		void PersonDetails_LongPressing(object o)
+		async void PersonDetails_LongPressing(object o)
 		{
 			PersonDetailsListItem item = (PersonDetailsListItem)o;
 
 			string copiedText = item.Data;
 
-			Clipboard.SetTextAsync(copiedText);
+			await Clipboard.SetTextAsync(copiedText);
 
 			if (Clipboard.HasText)
 			{

@@ -129,6 +129,7 @@ namespace PeldeRel.Pages
             }
             catch(Exception ex)
             {
+                DeleteUserAccountButton.IsEnabled = true;
                 MessagingCenter.Send(new ExceptionSender() { Message = "Unable to delete user account. " + ex.Message, Exception = ex }, "Exception");
             }
         }

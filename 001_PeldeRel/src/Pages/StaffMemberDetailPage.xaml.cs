@@ -31,10 +31,10 @@ namespace PeldeRel.Pages
                 string emailAddress = staffMember.EmailAddress;
                 await InvokeEmailApp(emailAddress);
             };
-            StaffMemberEmailStackLayout.LongPressing += (s, e) =>
+            StaffMemberEmailStackLayout.LongPressing += async (s, e) =>
             {
                 string emailAddress = staffMember.EmailAddress;
-                Clipboard.SetTextAsync(emailAddress);
+                await Clipboard.SetTextAsync(emailAddress);
                 if (Clipboard.HasText) DisplayAlert("Copied to clipboard:", emailAddress, "OK");
             };
 
@@ -43,17 +43,17 @@ namespace PeldeRel.Pages
                 string phoneNumber = staffMember.PhoneNumber;
                 await InvokePhoneAppAsync(phoneNumber);
             };
-            StaffMemberPhoneStackLayout.LongPressing += (s, e) =>
+            StaffMemberPhoneStackLayout.LongPressing += async (s, e) =>
             {
                 string phoneNumber = staffMember.PhoneNumber;
-                Clipboard.SetTextAsync(phoneNumber);
+                await Clipboard.SetTextAsync(phoneNumber);
                 if (Clipboard.HasText) DisplayAlert("Copied to clipboard:", phoneNumber, "OK");
             };
 
-            StaffMemberInfoLabel.LongPressing += (s, e) =>
+            StaffMemberInfoLabel.LongPressing += async (s, e) =>
             {
                 string staffMemberInfo = staffMember.StaffMemberName + System.Environment.NewLine + staffMember.StaffMemberInfo;
-                Clipboard.SetTextAsync(staffMemberInfo);
+                await Clipboard.SetTextAsync(staffMemberInfo);
                 if (Clipboard.HasText) DisplayAlert("Copied to clipboard:", staffMemberInfo, "OK");
             };
         }
@@ -92,12 +92,12 @@ namespace PeldeRel.Pages
             StaffMemberInfoLabel.Text = staffMember.StaffMemberInfo;
         }
 
-        private void StaffMemberDetails_LongPressing(object o)
+        private async void StaffMemberDetails_LongPressing(object o)
         {
             var staffMember = (StaffMember)o;
 
             string staffMemberInfo = staffMember.StaffMemberName + " " + staffMember.StaffMemberInfo;
-            Clipboard.SetTextAsync(staffMemberInfo);
+            await Clipboard.SetTextAsync(staffMemberInfo);
             if (Clipboard.HasText) DisplayAlert("Copied to clipboard:", staffMemberInfo, "OK");
         }
 

@@ -163,7 +163,9 @@ namespace PeldeRel.Pages
                     ChurchDetailsLabel.IsVisible = false;
 
                     var directoryId = App.DirectoryId;
-                    StaffMemberListView.ItemsSource = await StaffMemberDataProvider.Instance.ListGrouped(directoryId, keywords);
+                    var staffMembersFound = await StaffMemberDataProvider.Instance.ListGrouped(directoryId, keywords);
+                    if (keywords == Utility.SanitizeSearchKeyword(StaffSearchBar.Text))
+                        StaffMemberListView.ItemsSource = staffMembersFound;
                 }
                 else
                 {
