@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Android.Headless;
 using Xamarin.Forms;
@@ -21,6 +22,8 @@ namespace PeldeRel.Tests
 
         public async Task InitializeAsync()
         {
+            // Each test is a new process: no page of an earlier test's app still listens to MessagingCenter.
+            typeof(MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             savedValues = saved.Select(Environment.GetEnvironmentVariable).ToArray();
             service = await PeldeRelApi.Service.Start("--API_HOSTNAME", "http://127.0.0.1:0", "--MEMBERS_WEB_APP_DOMAIN", "127.0.0.1:0", "--OUTBOX", home + "-outbox.txt");
             Environment.SetEnvironmentVariable("HOME", home);
