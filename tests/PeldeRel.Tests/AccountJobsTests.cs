@@ -95,10 +95,7 @@ namespace PeldeRel.Tests
             phone.Run("network none");
             On("type", "MfaCodeEntry", "123456");
             Assert.Contains("Unable to sign in. Unable to connect to a network.", On("tap", "button Verify"));
-            while (phone.Screen.Contains("!! alert:"))
-            {
-                phone.Run("1"); // welcome pages of earlier launches in this process may say it too
-            }
+            Assert.DoesNotContain("!! alert:", phone.Run("1"));
             phone.Run("network wifi");
             Assert.Empty(phone.Crashes);
             Assert.StartsWith("== WelcomePage", On("tap", "button Cancel"));
