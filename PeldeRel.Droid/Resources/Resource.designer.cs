@@ -1,6 +1,6 @@
 /*
  * The ids that Debian's aapt (packages aapt and android-framework-res) assigns to the resources
- * under Resources/, as it prints them in R.java. Made, from 002_PeldeRelDroid, by:
+ * under Resources/, as it prints them in R.java. Made, from PeldeRel.Droid, by:
  *   mkdir -p /tmp/r && aapt package -f --ignore-assets '!*.cs' -M Properties/AndroidManifest.xml -S Resources -I /usr/share/android-framework-res/framework-res.apk -J /tmp/r -F /tmp/r/res.apk
  * ('!*.cs' keeps this file out of the resources aapt reads.)
  * aapt takes only lower-case file names, so layout/tabbar.xml, layout/toolbar.xml and the pictures
