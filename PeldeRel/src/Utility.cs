@@ -186,9 +186,9 @@ namespace PeldeRel
 
 
 				//Current.MainPage -> MainPage(FlyoutPage) -> Detail(NavigationPage) -> Current (NavigationStack) -> Last = Current.
-				if (Xamarin.Forms.Application.Current.MainPage is FlyoutPage detailNavPage)
+				if (Xamarin.Forms.Application.Current.MainPage is FlyoutPage flyoutPage)
 				{
-					currentNavStack = detailNavPage.Detail?.Navigation.NavigationStack;
+					currentNavStack = flyoutPage.Detail?.Navigation.NavigationStack;
 				}
 					//Current.MainPage -> Current (NavigationStack) -> Last = Current.
 				else

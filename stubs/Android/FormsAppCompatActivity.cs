@@ -165,12 +165,12 @@ namespace Xamarin.Forms.Platform.Android
                 renderers[element].Dispose();
                 renderers.Remove(element);
             }
-            return changed | (shownElements != null && shownElements.Select(GetRenderer).Any(created => created));
+            return changed | (shownElements != null && shownElements.Select(CreateRenderer).Any(created => created));
         }
 
         public IVisualElementRenderer RendererOf(VisualElement element) => renderers.TryGetValue(element, out var renderer) ? renderer : null;
 
-        bool GetRenderer(VisualElement element)
+        bool CreateRenderer(VisualElement element)
         {
             if (renderers.ContainsKey(element) || !(Registrar.Registered.GetHandlerType(element.GetType()) is Type type) || !typeof(IVisualElementRenderer).IsAssignableFrom(type))
             {

@@ -32,10 +32,10 @@ namespace PeldeRel.Data
             using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Get, url))
             {
                 // Add the directory id if there is one.
-                Guid? directoryId2 = ((App)Application.Current).UserPropertySelectedDirectoryId;
-                if (directoryId2 != null)
+                Guid? selectedDirectoryId = ((App)Application.Current).UserPropertySelectedDirectoryId;
+                if (selectedDirectoryId != null)
                 {
-                    requestMessage.Headers.TryAddWithoutValidation("x-directory-id", (directoryId2 != null ? directoryId2.Value.ToString() : ""));
+                    requestMessage.Headers.TryAddWithoutValidation("x-directory-id", (selectedDirectoryId != null ? selectedDirectoryId.Value.ToString() : ""));
                 }
 
                 HttpResponseMessage response = await httpClient.SendAsync(requestMessage);
@@ -84,10 +84,10 @@ namespace PeldeRel.Data
             using (HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Get, url))
             {
                 // Add the directory id if there is one.
-                Guid? directoryId2 = ((App)Application.Current).UserPropertySelectedDirectoryId;
-                if (directoryId2 != null)
+                Guid? selectedDirectoryId = ((App)Application.Current).UserPropertySelectedDirectoryId;
+                if (selectedDirectoryId != null)
                 {
-                    requestMessage.Headers.TryAddWithoutValidation("x-directory-id", directoryId2.Value.ToString());
+                    requestMessage.Headers.TryAddWithoutValidation("x-directory-id", selectedDirectoryId.Value.ToString());
                 }
 
                 HttpResponseMessage response = await httpClient.SendAsync(requestMessage);

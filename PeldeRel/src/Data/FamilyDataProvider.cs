@@ -194,9 +194,9 @@ namespace PeldeRel.Data
             _conn.RunInTransaction(() =>
             {
                 var familyIds = _conn.Table<GroupFamily>().Where(e => e.GroupId == groupId).ToList().Select(e => (object)e.FamilyId).ToArray();
-                var groupList = string.Join(",", familyIds.Select(e => "?"));
+                var placeholders = string.Join(",", familyIds.Select(e => "?"));
 
-                families = _conn.Query<Family>("SELECT * FROM Family WHERE FamilyId IN (" + groupList + ")", familyIds).ToList();
+                families = _conn.Query<Family>("SELECT * FROM Family WHERE FamilyId IN (" + placeholders + ")", familyIds).ToList();
             });
 
             return families;

@@ -100,8 +100,8 @@ namespace PeldeRel.Data
             _conn.RunInTransaction(() =>
             {
                 var groupPersonIds = _conn.Table<GroupPerson>().Where(e => e.GroupId == groupId).Select(e => (object)e.PersonId).ToArray();
-                var personIds = string.Join(",", groupPersonIds.Select(e => "?"));
-                persons = _conn.Query<Person>("SELECT * FROM Person WHERE PersonId IN (" + personIds + ") ORDER BY SortOrder ASC", groupPersonIds).ToList();
+                var placeholders = string.Join(",", groupPersonIds.Select(e => "?"));
+                persons = _conn.Query<Person>("SELECT * FROM Person WHERE PersonId IN (" + placeholders + ") ORDER BY SortOrder ASC", groupPersonIds).ToList();
             });
             return persons;
         }

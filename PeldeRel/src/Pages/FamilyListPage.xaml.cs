@@ -53,9 +53,9 @@ namespace PeldeRel.Pages
 			AutomationProperties.SetName(refreshToolbarEventItem, "Refresh");
 			ToolbarItems.Add(refreshToolbarEventItem);
 			// populate resources
-			var dashboardTitle = (Application.Current as App).DirectoryPropertyFamilyLabelPlural(App.DirectoryId).Result;
-			Title = dashboardTitle;
-			FamilySearchBar.Placeholder = "Search " + dashboardTitle;
+			var familyLabelPlural = (Application.Current as App).DirectoryPropertyFamilyLabelPlural(App.DirectoryId).Result;
+			Title = familyLabelPlural;
+			FamilySearchBar.Placeholder = "Search " + familyLabelPlural;
 			// Set pull-to-refresh, single family item select events
 			SetFamilyListEvents();
 			// Hook up click event to CancelSearchLink
@@ -361,8 +361,8 @@ namespace PeldeRel.Pages
 		/// </summary>
 		private void DisableRefreshDirectoryRequest()
 		{
-			var refreshToaster = ToolbarItems.First(f => f.Text == "Refresh");
-			refreshToaster.IsEnabled = false;
+			var refreshToolbarItem = ToolbarItems.First(f => f.Text == "Refresh");
+			refreshToolbarItem.IsEnabled = false;
 			FamiliesListView.IsRefreshing = true;
 			FamiliesListView.IsPullToRefreshEnabled = false;
 		}
@@ -371,8 +371,8 @@ namespace PeldeRel.Pages
 		/// </summary>
 		private void EnableRefreshDirectoryRequest()
 		{
-			var refreshToaster = ToolbarItems.First(f => f.Text == "Refresh");
-			refreshToaster.IsEnabled = true;
+			var refreshToolbarItem = ToolbarItems.First(f => f.Text == "Refresh");
+			refreshToolbarItem.IsEnabled = true;
 			FamiliesListView.IsPullToRefreshEnabled = true;
 			// EndRefresh
 			FamiliesListView.EndRefresh();

@@ -101,7 +101,7 @@ namespace PeldeRel.Pages
 			ShowGroups = ((App)Application.Current).DirectoryPropertyShowGroups(App.DirectoryId).Result;
 			ShowBirthdays = ((App)Application.Current).DirectoryPropertyShowBirthdays(App.DirectoryId).Result;
 
-			List<PersonDetailsListItem> personDetailsListItems = FamilyDetailsListItems(Family, familyEmails, familyPhoneNumbers, person);
+			List<PersonDetailsListItem> personDetailsListItems = PersonDetailsListItems(Family, familyEmails, familyPhoneNumbers, person);
 
 			BuildPersonDetailStackLayoutView(personDetailsListItems);
 
@@ -150,7 +150,7 @@ namespace PeldeRel.Pages
 			}
 		}
 
-		List<PersonDetailsListItem> FamilyDetailsListItems(Family family, List<FamilyEmail> familyEmails, List<FamilyPhone> familyPhoneNumbers, Person person)
+		List<PersonDetailsListItem> PersonDetailsListItems(Family family, List<FamilyEmail> familyEmails, List<FamilyPhone> familyPhoneNumbers, Person person)
 		{
 			List<PersonDetailsListItem> itemList = new List<PersonDetailsListItem>();
 
@@ -173,14 +173,14 @@ namespace PeldeRel.Pages
 			}
 			else
 			{
-				foreach (var financeEmail in familyEmails)
+				foreach (var familyEmail in familyEmails)
 				{
 					itemList.Add(new PersonDetailsListItem
 					{
 						ImageSource = "ic_email_grey_600_24dp.png",
-						Text = financeEmail.Email,
-						Data = financeEmail.Email,
-						Detail = financeEmail.Label,
+						Text = familyEmail.Email,
+						Data = familyEmail.Email,
+						Detail = familyEmail.Label,
 						Action = "email",
 						SortOrder = "5"
 					});
