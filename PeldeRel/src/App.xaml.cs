@@ -1157,7 +1157,7 @@ namespace PeldeRel
         }
         public static double DisplayScaleFactor
         {
-            get => (double) _displayScaleFactor;
+            get => _displayScaleFactor;
             set => _displayScaleFactor = value;
         }
         /// <summary>
@@ -1194,12 +1194,12 @@ namespace PeldeRel
         }
         public static double ActivityPageImageWidth
         {
-            get => (double) (DisplayScreenWidth);
+            get => DisplayScreenWidth;
         }
         public static double ActivityPageImageHeight
         {
             // Height is three quarters of the width, a 4:3 shape; a 400-wide screen gives 300.
-            get => (double) (DisplayScreenWidth * 0.75);
+            get => DisplayScreenWidth * 0.75;
         }
         public static string AppName 
         {

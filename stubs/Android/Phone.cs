@@ -297,7 +297,7 @@ namespace Android.Headless
                     Add(text, depth, $"{(input is Editor ? "editor" : "entry")} {name}: {value}", gestures);
                     return;
                 case Button button:
-                    gestures.Tap = button.IsEnabled ? ((IButtonController)button).SendClicked : (Action)null;
+                    gestures.Tap = button.IsEnabled ? button.SendClicked : (Action)null;
                     Add(text, depth, "button " + button.Text + (button.IsEnabled ? "" : " (disabled)"), gestures);
                     return;
                 case Switch toggle:
@@ -330,7 +330,7 @@ namespace Android.Headless
                 Add(text, depth, $"web {native.Url} {native.Title}".TrimEnd() + "\n" + native.Text, gestures);
                 return;
             }
-            foreach (var child in ((IElementController)element)?.LogicalChildren ?? Enumerable.Empty<Element>())
+            foreach (var child in element?.LogicalChildren ?? Enumerable.Empty<Element>())
             {
                 Walk(text, child, depth, elements, platform);
             }
@@ -390,7 +390,7 @@ namespace Android.Headless
                 {
                     texts.Add(words);
                 }
-                foreach (var child in ((IElementController)e).LogicalChildren)
+                foreach (var child in e.LogicalChildren)
                 {
                     Collect(child);
                 }

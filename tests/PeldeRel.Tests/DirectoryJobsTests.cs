@@ -154,7 +154,7 @@ namespace PeldeRel.Tests
             // a pan after the pinch goes on from where the pinch left the picture
             var pinched = zoom.Content.TranslationX;
             Assert.True(pinched < 0);
-            var pan = (IPanGestureController)zoom.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
+            var pan = zoom.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
             await OnMain(() => { pan.SendPanStarted(zoom, 1); pan.SendPan(zoom, 10, 0, 1); pan.SendPanCompleted(zoom, 1); });
             Assert.Equal(pinched + 10, zoom.Content.TranslationX);
             phone.Run("back");

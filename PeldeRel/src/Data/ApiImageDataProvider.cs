@@ -99,7 +99,7 @@ namespace PeldeRel.Data
                         return null;
                     }
 
-                    MobileAnalytics.TrackImageNotFound($"{directoryImageType.ToString()}", referenceId, imageId, imageDateModified);
+                    MobileAnalytics.TrackImageNotFound(directoryImageType.ToString(), referenceId, imageId, imageDateModified);
 
                     // Get response content to show the error.
                     string responseString = await response.Content.ReadAsStringAsync();

@@ -172,7 +172,7 @@ namespace PeldeRel.Data
                     currentBirthdayMonth = person.Birthday.Value.Month;
                     var monthName = person.Birthday.Value.ToString("MMMM");
                     birthdaysOfTheMonth = new BirthdayListGroup(monthName, currentBirthdayMonth);
-                    personsGropedByMonth.Add((BirthdayListGroup)birthdaysOfTheMonth);
+                    personsGropedByMonth.Add(birthdaysOfTheMonth);
                 }
 
                 // Create a new person item for the birthday.

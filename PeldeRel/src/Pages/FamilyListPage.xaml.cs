@@ -222,7 +222,7 @@ namespace PeldeRel.Pages
 		{
 			try
 			{
-				var keyword = Utility.SanitizeSearchKeyword((FamilySearchBar as Entry).Text.ToLower());
+				var keyword = Utility.SanitizeSearchKeyword(FamilySearchBar.Text.ToLower());
 				if (!string.IsNullOrEmpty(keyword))
 				{
 					CancelSearchLink.IsVisible = true;
@@ -283,7 +283,7 @@ namespace PeldeRel.Pages
 		async Task ShowScrollToPicker()
 		{
 			// reset Search bar
-			(FamilySearchBar as Entry).Text = "";
+			FamilySearchBar.Text = "";
 			var popup = new ListViewScrollToPicker(_indexedFamilyKeys);
 			// scroll to Family upon picker selection
 			popup.PickerClosed += delegate (string selection)
@@ -352,7 +352,7 @@ namespace PeldeRel.Pages
 		void CancelSearchLink_Clicked()
 		{
 			// Reset search bar
-			(FamilySearchBar as Entry).Text = "";
+			FamilySearchBar.Text = "";
 		}
 
 		// GUI functions

@@ -219,9 +219,7 @@ namespace PeldeRel.Pages
 
 			itemList.Sort((x, y) => x.SortOrder.CompareTo(y.SortOrder));
 
-			List<PersonDetailsListItem> items = itemList;
-
-			return items;
+			return itemList;
 		}
 
 		void BuildPersonDetailStackLayoutView(List<PersonDetailsListItem> items)
