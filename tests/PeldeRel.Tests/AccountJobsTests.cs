@@ -1,4 +1,5 @@
-// J2, J3, J5, J6, J7, J19 and J23 as a person does them, through the stand-in phone's text screen;
+// Resume, create a login, sign in with a code, forgot password, the welcome page's links, update
+// the password and report a problem as a person does them, through the stand-in phone's text screen;
 // codes and mails are read from the stand-in service's outbox.
 using System;
 using System.IO;
@@ -25,7 +26,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J2_ResumeSyncsWhenSignedInAndOnline()
+        public void ResumeSyncsWhenSignedInAndOnline()
         {
             Launch();
             SignIn("anna@example.org", "Sunday2026!");
@@ -46,7 +47,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J3_CreateLoginChecksRefusalAndSuccess()
+        public void CreateLoginChecksRefusalAndSuccess()
         {
             Launch();
             On("tap", "button Create Login");
@@ -79,7 +80,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J5_SignInWithCodeChecksCancelAndRightCode()
+        public void SignInWithCodeChecksCancelAndRightCode()
         {
             Launch();
             var mfa = SignIn("carol@example.org", "Sunday2026!");
@@ -115,7 +116,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J6_ForgotPasswordChecksUnknownAndKnownEmail()
+        public void ForgotPasswordChecksUnknownAndKnownEmail()
         {
             Launch();
             On("tap", "button Sign In");
@@ -136,7 +137,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J7_WelcomePageLinks()
+        public void WelcomePageLinks()
         {
             Launch();
             var about = On("tap", "About this app");
@@ -154,7 +155,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public async Task J19_UpdatePasswordChecksRefusalAndKeepsTheNewPassword()
+        public async Task UpdatePasswordChecksRefusalAndKeepsTheNewPassword()
         {
             Launch();
             SignIn("anna@example.org", "Sunday2026!");
@@ -192,7 +193,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J23_ReportProblemSendsDescriptionWithSystemInformation()
+        public void ReportProblemSendsDescriptionWithSystemInformation()
         {
             Launch();
             On("tap", "Report a Problem");

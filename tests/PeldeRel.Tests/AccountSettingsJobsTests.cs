@@ -1,5 +1,5 @@
-// J17 (settings), J20 (help from the menu), J21 (switch directory), J22 (sign out, forced sign
-// out), J24 (network) and J25 (Android glue) as a person (or Android) does them, through the
+// Settings, help from the menu, switch directory, sign out (and forced sign out), the network and
+// the Android glue as a person (or Android) does them, through the
 // stand-in phone's text screen against the stand-in service; then the rules they rest on.
 using System;
 using System.Collections.Generic;
@@ -42,7 +42,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public async Task J17_SettingsWifiOnlyResolutionDeletePhotosResetAndDeleteAccount()
+        public async Task SettingsWifiOnlyResolutionDeletePhotosResetAndDeleteAccount()
         {
             Launch();
             SignIn("anna@example.org", "Sunday2026!");
@@ -85,7 +85,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J20_HelpAndFeedbackFromTheMenu()
+        public void HelpAndFeedbackFromTheMenu()
         {
             Launch();
             SignIn("anna@example.org", "Sunday2026!");
@@ -104,7 +104,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J21_SwitchDirectoryRefusesInactiveAndDisabledThenShowsTheChosenOne()
+        public void SwitchDirectoryRefusesInactiveAndDisabledThenShowsTheChosenOne()
         {
             Launch();
             SignIn("frank@example.org", "Sunday2026!");
@@ -133,7 +133,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public async Task J22_SignOutFromMenuThenForcedSignOutWhenTheLoginIsDeleted()
+        public async Task SignOutFromMenuThenForcedSignOutWhenTheLoginIsDeleted()
         {
             Launch();
             SignIn("anna@example.org", "Sunday2026!");
@@ -161,7 +161,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J24_NoNetworkAlertsWifiOnlyHonouredAndTheNetworkComingBackSyncs()
+        public void NoNetworkAlertsWifiOnlyHonouredAndTheNetworkComingBackSyncs()
         {
             Launch();
             SignIn("anna@example.org", "Sunday2026!");
@@ -192,7 +192,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J25_ActivityResultGoesToTheCallbackOnceAndPermissionAnswersToEssentials()
+        public void ActivityResultGoesToTheCallbackOnceAndPermissionAnswersToEssentials()
         {
             Launch();
             var activity = (PeldeRel.Droid.MainActivity)phone.Activity;

@@ -1,4 +1,4 @@
-// J8 to J16 (the dashboard, the directory's pages and its pictures) as a member uses them, through
+// The dashboard, the directory's pages and its pictures as a member uses them, through
 // the stand-in phone's text screen against the stand-in service; then the sync's merge of changes.
 using System;
 using System.IO;
@@ -65,7 +65,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J8_DashboardFirstSyncSettingsAndRefresh()
+        public void DashboardFirstSyncSettingsAndRefresh()
         {
             var screen = Dashboard();
             Assert.Contains("label Grace Chapel Member Directory 2024", screen);
@@ -100,7 +100,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public async Task J9_FamiliesSearchPickerDetailTapsAndPicture()
+        public async Task FamiliesSearchPickerDetailTapsAndPicture()
         {
             Dashboard();
             var list = On("tap", "button Families");
@@ -162,7 +162,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J10_PersonDetailTapsAndGroup()
+        public void PersonDetailTapsAndGroup()
         {
             Dashboard();
             On("tap", "button Birthdays");
@@ -186,7 +186,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J11_GroupsCountsSearchDetailAndMembers()
+        public void GroupsCountsSearchDetailAndMembers()
         {
             Dashboard();
             var list = On("tap", "button Groups");
@@ -208,7 +208,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J12_StaffGroupedSearchDetailTaps()
+        public void StaffGroupedSearchDetailTaps()
         {
             Dashboard();
             var list = On("tap", "button Staff");
@@ -259,7 +259,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J13_BirthdaysByMonthSearchOpensPerson()
+        public void BirthdaysByMonthSearchOpensPerson()
         {
             Dashboard();
             var list = On("tap", "button Birthdays");
@@ -273,7 +273,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public async Task J14_AnniversariesByMonthSearchOpensFamily()
+        public async Task AnniversariesByMonthSearchOpensFamily()
         {
             Dashboard();
             var list = On("tap", "button Anniversaries");
@@ -286,7 +286,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public async Task J15_AdditionalPagesSearchAndCaptionedPictures()
+        public async Task AdditionalPagesSearchAndCaptionedPictures()
         {
             Dashboard();
             var list = On("tap", "button Additional Pages");
@@ -306,7 +306,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J16_ThumbnailsAfterSyncFullPicturesOnDemand()
+        public void ThumbnailsAfterSyncFullPicturesOnDemand()
         {
             Dashboard();
             var thumbs = Path.Combine(home, "images", Grace.ToString(), "thumb");

@@ -1,4 +1,4 @@
-// J18 (Edit My Family) as a person does it, through the stand-in phone's text screen: the members
+// Edit My Family as a person does it, through the stand-in phone's text screen: the members
 // web app's page in the PostWebView renderer's web view, and the alerts that take the user back.
 using System.Linq;
 using Xunit;
@@ -8,7 +8,7 @@ namespace PeldeRel.Tests
     public sealed class EditMyFamilyTests : PhoneTest
     {
         [Fact]
-        public void J18_EditMyFamilyShowsTheFamilyPageOrAlertsAndGoesBack()
+        public void EditMyFamilyShowsTheFamilyPageOrAlertsAndGoesBack()
         {
             Launch();
             SignIn("anna@example.org", "Sunday2026!");

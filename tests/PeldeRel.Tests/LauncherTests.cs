@@ -1,4 +1,4 @@
-// J1 (launch) and J4 (sign in) as a person does them, through the stand-in phone's text screen.
+// Launch and sign in as a person does them, through the stand-in phone's text screen.
 using System;
 using Xamarin.Forms;
 using Xunit;
@@ -8,7 +8,7 @@ namespace PeldeRel.Tests
     public sealed class LauncherTests : PhoneTest
     {
         [Fact]
-        public void J1_LaunchShowsWelcomeThenSignedInRelaunchShowsDashboard()
+        public void LaunchShowsWelcomeThenSignedInRelaunchShowsDashboard()
         {
             Assert.StartsWith("== WelcomePage", Launch());
             Assert.IsType<LightTheme>(Application.Current.Resources);
@@ -30,7 +30,7 @@ namespace PeldeRel.Tests
         }
 
         [Fact]
-        public void J4_SignInChecksRefusalsAndDirectories()
+        public void SignInChecksRefusalsAndDirectories()
         {
             Launch();
             On("tap", "button Sign In");
